@@ -76,7 +76,7 @@ namespace ExpeditionResourceGuard
             }
             catch { stream.Dispose(); throw; }
         }
-        internal static void Send(PipeStream pipe, string text, int timeoutMs)
+        internal static void Send(PipeStream pipe, string text, int timeoutMs = 100)
         {
             // The 256-byte cap includes the appended newline, so text may be at most 255
             // characters; ASCII encoding turns non-ASCII characters into question marks rather

@@ -16,7 +16,7 @@ namespace Expedition.Raster
 {
     static class PairPipe
     {
-        internal static void SendJson(PipeStream pipe, string json, int timeout)
+        internal static void SendJson(PipeStream pipe, string json, int timeout = 100)
         {
             // Strict UTF-8 throws on unpaired surrogates; the 16 KiB cap includes the trailing
             // newline.

@@ -6,6 +6,7 @@ using System;
 using ExpeditionMap.Portable;
 using ExpeditionMapOverlay;
 using ExpeditionMapHost;
+using Pose = ExpeditionMap.Portable.Pose;
 namespace Expedition.Raster.SessionProfile {
 sealed class SessionSyntheticSource:ISource, IDisposable {
  readonly Gate gate;bool attached,disposed;int n;

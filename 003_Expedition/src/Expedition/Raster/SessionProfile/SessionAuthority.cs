@@ -41,7 +41,7 @@ namespace Expedition.Raster.SessionProfile {
 
         internal SessionAuthority(SessionKind kind, bool userStarted, double started, double observedNow) {
             if (!userStarted) { throw new SessionStopped("explicit-user-start-required"); }
-            if (kind != SessionKind.Portable10Minutes && kind != SessionKind.Ordinary2Hours) {
+            if (kind != SessionKind.Ordinary1Minute && kind != SessionKind.Ordinary2Hours) {
                 throw new SessionStopped("unknown-session-profile");
             }
             if (!Finite(started) || !Finite(observedNow) || started < 0.0 || observedNow < started) {
@@ -50,7 +50,7 @@ namespace Expedition.Raster.SessionProfile {
             Kind = kind;
             // The portable profile allows 60,000 ms, one minute, and the ordinary profile
             // 7,200,000 ms.
-            LimitMilliseconds = kind == SessionKind.Portable10Minutes ? 60 * 1000 : 2 * 60 * 60 * 1000;
+            LimitMilliseconds = kind == SessionKind.Ordinary1Minute ? 60 * 1000 : 2 * 60 * 60 * 1000;
             Started = started;
             Deadline = started + LimitMilliseconds;
             // A session created at or past its deadline fails at once.

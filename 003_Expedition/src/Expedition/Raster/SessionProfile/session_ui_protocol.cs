@@ -1,8 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 namespace Expedition.Raster.SessionProfile {
   /// <summary>
-  /// Trial60 and Ordinary2Hours are separate session kinds.
+  /// Ordinary1Minute and Ordinary2Hours are separate session kinds.
   /// </summary>
-  internal enum SessionKind { Trial60, Ordinary2Hours }
+  internal enum SessionKind { Ordinary1Minute, Ordinary2Hours }
   internal enum SessionStatus { WaitingForReady, Running, PausePending, Paused, Stopped }
 }
