@@ -40,7 +40,7 @@ for i in 0 1 2 3 4 5 6; do
 done
 refresh 002_Expedition/data/catalogue.json $PINS 'CatalogueSha = "\K[0-9A-F]{64}'
 refresh 002_Expedition/data/height-index.bin 002_Expedition/src/Expedition/Raster/Context/RasterContext.cs '\)!="\K[0-9A-F]{64}'
-cp -r 002_Expedition/data/. "$RES/"
+cp -r 002_Expedition/data/. "$RES/" && rm "$RES/height-index.py"
 
 # The map window, the host and the guard, each pinned by the parts above it.
 build 002_Expedition/RasterOverlay/RasterOverlay.csproj

@@ -84,10 +84,10 @@ namespace ExpeditionResourceGuard
             byte[] bytes = Encoding.ASCII.GetBytes(text + "\n");
             if (bytes.Length > 256) throw new GuardFailure("message-too-large");
             // An asynchronous write lets the wait be bounded by timeoutMs; EndWrite then surfaces
-            // any pipe error from the completed write.
+            // any pipe error from the completed write. The wait handle is not disposed: under
+            // Mono that makes a write's wait fail now and then with ObjectDisposedException.
             IAsyncResult write = pipe.BeginWrite(bytes, 0, bytes.Length, null, null);
-            using (WaitHandle handle = write.AsyncWaitHandle)
-                if (!handle.WaitOne(timeoutMs)) throw new GuardFailure("pipe-write-timeout");
+            if (!write.AsyncWaitHandle.WaitOne(timeoutMs)) throw new GuardFailure("pipe-write-timeout");
             pipe.EndWrite(write);
         }
         /// <summary>

@@ -403,7 +403,8 @@ namespace ExpeditionResourceGuard {
             // bytes.
             if (bytes.Length > 256) throw new GuardFailure("message-too-large");
             IAsyncResult result = pipe.BeginWrite(bytes, 0, bytes.Length, null, null);
-            using (WaitHandle handle = result.AsyncWaitHandle) {
+            // The wait handle is left undisposed: under Mono, disposing it makes a later write's wait fail now and then.
+            WaitHandle handle = result.AsyncWaitHandle; {
                 // On timeout the write is left pending and an exception is thrown; EndWrite is
                 // called only after the wait succeeds.
                 if (!handle.WaitOne(timeoutMs)) throw new GuardFailure("pipe-write-timeout");

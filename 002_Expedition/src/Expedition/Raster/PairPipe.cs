@@ -23,7 +23,8 @@ namespace Expedition.Raster
             var bytes = new UTF8Encoding(false, true).GetBytes(json + "\n");
             if (bytes.Length > 16 * 1024) throw new GuardFailure("frame-size", 0);
             var write = pipe.BeginWrite(bytes, 0, bytes.Length, null, null);
-            using (WaitHandle handle = write.AsyncWaitHandle)
+            // The wait handle is left undisposed: under Mono, disposing it makes a later write's wait fail now and then.
+            WaitHandle handle = write.AsyncWaitHandle;
             {
                 if (!handle.WaitOne(timeout)) throw new GuardFailure("frame-pipe-timeout", 0);
                 pipe.EndWrite(write);

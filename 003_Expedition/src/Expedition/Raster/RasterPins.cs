@@ -3,7 +3,7 @@ namespace Expedition.Raster {
   /// Pinned hashes are uppercase hex SHA-256, 64 characters each.
   /// </summary>
   internal static class RasterPins {
-    internal const string RuntimeSha = "6AA0CF4AFD3B2B396E0779D7475CD04481827A82A7B407539D47CCEB187E1870";
-    internal const string ManifestSha = "7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399";
+    internal const string RuntimeSha = "758AC99771D4977054C0CB6D14209F0FEC8B103ADDD9C6DC8576DA4F18F969D0";
+    internal const string ManifestSha = "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A";
   }
 }

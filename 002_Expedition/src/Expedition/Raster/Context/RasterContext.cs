@@ -72,7 +72,7 @@ sealed class ContextAssetLocks:IDisposable {
    check();
    // The index is returned only if its size and SHA-256 digest match fixed values.
    if(result.Length!=2173191L) throw new GuardFailure("fixed-height-index-size",0);
-   using(SHA256 h=SHA256.Create()) if(BitConverter.ToString(h.ComputeHash(result)).Replace("-","")!="3F9B7623E299C6D65C1EAF2DA1669DF9E7E82A7C016FF15C8651B8FF5E36D86D") throw new GuardFailure("fixed-height-index-sha",0);
+   using(SHA256 h=SHA256.Create()) if(BitConverter.ToString(h.ComputeHash(result)).Replace("-","")!="1E471BD38D861AFD12144ED68F9E627A27686BA112230A4AB2AD77A49025398D") throw new GuardFailure("fixed-height-index-sha",0);
    // Hashing reads to the end, so the stream is rewound for the caller.
    check(); result.Position=0; check(); return result;
   } catch { result.Dispose();throw; } }
