@@ -29,6 +29,8 @@ PINS=002_Expedition/src/Expedition/Raster/Context/ContextEnvelope.cs
 PRODUCTION=001_Expedition/src/Expedition/PlayerLauncher/Ordinary/OrdinaryExperience.cs
 
 gcc -shared -fPIC -O2 -Wall -o "$RES/libkernel32.so" stubs/kernel32/*.c -lpthread
+# The game stand-in, laid out in a game folder by stubs/game/layout.sh.
+mkdir -p out/game && gcc -O2 -Wall -o out/game/game stubs/game/game.c -lm
 
 # TileRuntime.dll, then the map data: each layer's image and manifest, the catalogue, the index.
 build 002_Expedition/TileRuntime/TileRuntime.csproj

@@ -169,7 +169,7 @@ namespace Expedition.Raster.SessionProfile
                         throw new GuardFailure("index-catalogue-order");
                 }
                 context = new ContextProducer(index, assets.Identity(),
-                    "7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399");
+                    "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A");
                 guard = new NamedPipeClientStream(".", args[1], PipeDirection.InOut,
                     PipeOptions.Asynchronous);
                 guard.Connect(Remaining(life, 7500));
@@ -184,7 +184,7 @@ namespace Expedition.Raster.SessionProfile
                 // The child executable is pinned against its expected hash before launch and stays
                 // open until the finally block.
                 rasterFile = GuardSupport.Pin(rasterPath,
-                    "C3E532558B67D448F35CCB0566FA3B541E1042A83CD782D95B4FB06879906318");
+                    "E328C3DABBF7B95D3E108F47A18DA2BC6F800BD1B3DDE621BACBA769BF550537");
                 string frameName = "eid-raster-" + Guid.NewGuid().ToString("N");
                 // A single-instance byte pipe with a random name; the connection wait starts
                 // before the launch so the child can connect as soon as it runs.
@@ -216,7 +216,7 @@ namespace Expedition.Raster.SessionProfile
                 if (actual != child.ProcessId) throw new GuardFailure("ordinary-child-peer-mismatch");
                 // The child's first line must be READY followed by the shared hash, exactly.
                 if (WaitOne(frames, childLines, Remaining(life, 7500), readiness) !=
-                    "READY 7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399")
+                    "READY 6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A")
                     throw new GuardFailure("ordinary-child-ready");
                 // Opens the launcher and duplicates the child's process handle into it with the
                 // same access. The launcher's handle is closed whether or not duplication
@@ -234,7 +234,7 @@ namespace Expedition.Raster.SessionProfile
                 finally { NativeJob.CloseHandle(ownGuard); }
                 GuardSupport.Send(guard, "HELLO " + child.ProcessId.ToString(CultureInfo.InvariantCulture) + " " +
                     duplicate.ToInt64().ToString(CultureInfo.InvariantCulture) +
-                    " 7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399");
+                    " 6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A");
                 SessionGrantReceiver receiver = new SessionGrantReceiver();
                 // The grant is parsed from the launcher's next line, using the stopwatch frequency
                 // and timestamp function as its clock.
@@ -343,7 +343,7 @@ namespace Expedition.Raster.SessionProfile
                 {
                     MapPackage empty = new MapPackage();
                     empty.Map = assets.Identity();
-                    empty.Sha256 = "7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399";
+                    empty.Sha256 = "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A";
                     string portable = Engine.Frame(observation, empty,
                         live ? "live" : "replay", sequence, gate);
                     PairPipe.SendJson(frames, context.Frame(portable, gate.Clock.UnixMs));
@@ -393,7 +393,7 @@ namespace Expedition.Raster.SessionProfile
                             bool view = false;
                             if (executor.Status == SessionStatus.Running)
                             {
-                                PairPipe.SendJson(frames, SessionViewPacket.Write(command, "7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399"), 100);
+                                PairPipe.SendJson(frames, SessionViewPacket.Write(command, "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A"), 100);
                                 view = SessionViewPacket.AcceptResult(WaitOne(frames, childLines,
                                     300, check), command.Sequence);
                             }
@@ -514,10 +514,10 @@ namespace Expedition.Raster.SessionProfile
                             sandboxDesktopName = sandboxDesktopName,
                             sandboxDesktopVerified = sandboxDesktopVerified,
                             scenario = args[0], mode = live ? "live" : "replay",
-                            manifestSha256 = "7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399",
-                            runtimeSha256 = "6AA0CF4AFD3B2B396E0779D7475CD04481827A82A7B407539D47CCEB187E1870",
-                            catalogueSha256 = "7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399",
-                            childSha256 = "C3E532558B67D448F35CCB0566FA3B541E1042A83CD782D95B4FB06879906318",
+                            manifestSha256 = "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A",
+                            runtimeSha256 = "758AC99771D4977054C0CB6D14209F0FEC8B103ADDD9C6DC8576DA4F18F969D0",
+                            catalogueSha256 = "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A",
+                            childSha256 = "E328C3DABBF7B95D3E108F47A18DA2BC6F800BD1B3DDE621BACBA769BF550537",
                             grantAckMs = grantGrantedAt, factoryMs = sourceAt,
                             factories = executor == null ? 0 : executor.Factories,
                             constructors = constructors,
