@@ -36,7 +36,8 @@ namespace ExpeditionMapOverlay
         SessionRenderControl render;
         string layerKey, route;
         bool overview, chinese, paused, done;
-        double pixelsPerMetre = 4;
+        // The launcher confirms zoom index 4 of its six levels, 8 px/m, when a session starts.
+        double pixelsPerMetre = 8;
         internal int ExitCode = 1;
 
         internal OverlayWindow(LayerCatalog value, string folder, PipeStream frames)

@@ -3,7 +3,7 @@ namespace ExpeditionResourceGuard {
   /// These hashes are compared as uppercase hex without separators.
   /// </summary>
   internal static class FrozenPins {
-    internal const string HostSha256 = "09E661BCE8A5C13221FEEFEA0F9432B0131A4FF027FCCA3AD9FF99FFDDC6DA4D";
-    internal const string ChildSha256 = "C3E532558B67D448F35CCB0566FA3B541E1042A83CD782D95B4FB06879906318";
+    internal const string HostSha256 = "521DA29A1B8B668B1B533E70ED773CC476AD1DE93BA5FB31D97008BC42C4A60C";
+    internal const string ChildSha256 = "F3BECEEF2D3DDC9889451FA252AAECC6E0F93301B652FE417EBC4ECAE1AA4E37";
   }
 }

@@ -5,11 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace Expedition.Raster.PortableProfile {
-    internal sealed class ProfileFailure : Exception {
-        internal readonly string Code;
-        internal ProfileFailure(string code) : base(code) { Code=code; }
-    }
-
     /// <summary>
     /// Holds a validated game install folder and the path of its app manifest, which sits two
     /// levels up in the steamapps folder.
