@@ -16,7 +16,7 @@ swap() {
   [[ "$1" =~ ^[0-9A-F]{64}$ && "$2" =~ ^[0-9A-F]{64}$ ]] || { echo "bad pin '$1' -> '$2' ($3)" >&2; exit 1; }
   [ "$1" != "$2" ] || return 0
   echo "pin $1 -> $2 ($3)"
-  git ls-files -z --cached --others --exclude-standard | xargs -0 grep -lI -- "$1" | while read -r f; do sed -i "s/$1/$2/g" "$f"; done
+  { git ls-files -z --cached --others --exclude-standard | xargs -0 grep -lIs -- "$1" || true; } | while read -r f; do sed -i "s/$1/$2/g" "$f"; done
 }
 # refresh ARTIFACT FILE REGEX: the pin's current value is the first match of REGEX in FILE.
 refresh() {

@@ -59,4 +59,4 @@ static class CleanEntry
     }
   }
 }
-static class CleanPins { internal const string EntrySha = "528EFB1C3922475E4DD3F45F24A042BF7645D59F74058DD0EBBE91FC682CDFE6"; }
+static class CleanPins { internal const string EntrySha = "B4E5DF3235952251DC6A100B01386E03984196F0E78FF734839C5AA6BB105A9A"; }

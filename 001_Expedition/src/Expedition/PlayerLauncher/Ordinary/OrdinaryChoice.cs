@@ -45,6 +45,7 @@ namespace Expedition.PlayerLauncher.Ordinary {
         /// </summary>
         private readonly OrdinaryProfile profile; private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew(); private readonly OrdinaryPolicy policy; private OrdinaryOwnedGuard operation; private string sourceLabel, pendingLanguage; private int zoomIndex = -1, pendingZoom = -1; private string selectedLanguage = "en", confirmedLanguage = "en"; private OrdinaryResult lastResult; private bool lastOriginalExitConfirmed; private int remainingSnapshot = 7200000; private long remainingAt;
         public OrdinaryPolicy Policy { get { return policy; } } public string SourceLabel { get { return sourceLabel; } } public int ConfirmedZoomIndex { get { return zoomIndex; } } internal OrdinaryResult LastResult { get { return lastResult; } } internal bool LastOriginalExitConfirmed { get { return lastOriginalExitConfirmed; } }
+        internal string SelectedLanguage { get { return selectedLanguage; } }
         /// <summary>
         /// Subtracts the stopwatch time since the snapshot, caps the result by the operation's
         /// absolute remaining time and clamps it at zero. For example, a snapshot of 60000 taken

@@ -530,7 +530,8 @@ namespace Expedition.PlayerLauncher.Ordinary
                 throw new OrdinaryFailure("control-unavailable");
             }
             IAsyncResult pending = pipe.BeginWrite(bytes, 0, bytes.Length, null, null);
-            using (System.Threading.WaitHandle complete = pending.AsyncWaitHandle)
+            // The wait handle is left undisposed: under Mono, disposing it makes a later write's wait fail now and then.
+            System.Threading.WaitHandle complete = pending.AsyncWaitHandle;
             {
                 // Bounded sends avoid a blocked pipe write.
                 if (!complete.WaitOne(100))
@@ -1316,12 +1317,12 @@ namespace Expedition.PlayerLauncher.Ordinary
         internal static OrdinaryProfile Profile()
         {
             return new OrdinaryProfile(
-                "E0F8B09232F5AD6F124D4F79E4882912FBDC751CD25EBE9FB67201B821765760",
-                "FD253D8A55FB3CD0C9D1ABE0E01074228B43053C1A21B1FBB7E2BB388E8E9C6C",
-                "09E661BCE8A5C13221FEEFEA0F9432B0131A4FF027FCCA3AD9FF99FFDDC6DA4D",
-                "C3E532558B67D448F35CCB0566FA3B541E1042A83CD782D95B4FB06879906318",
-                "6AA0CF4AFD3B2B396E0779D7475CD04481827A82A7B407539D47CCEB187E1870",
-                "7CDE567FC2BBFF5574DB99BF6F97D7902611263E2A8614BC4C6789E2AC8C3399",
+                "9E83C4BA880D94DFFE5D8693F83A3AF3CC7117D5A06705C0664C95913FC2AE4D",
+                "4A15E1D2AEF1FDAD2783C1E0BB1B18F2268BFFF6E77C9152FBBC96FD98441391",
+                "521DA29A1B8B668B1B533E70ED773CC476AD1DE93BA5FB31D97008BC42C4A60C",
+                "F3BECEEF2D3DDC9889451FA252AAECC6E0F93301B652FE417EBC4ECAE1AA4E37",
+                "758AC99771D4977054C0CB6D14209F0FEC8B103ADDD9C6DC8576DA4F18F969D0",
+                "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A",
                 false);
         }
     }

@@ -285,7 +285,6 @@ namespace Expedition.PlayerLauncher.Ordinary
         void UiFailure();
     }
 
-    internal enum EffectKind { None, Send, TerminateOwned }
     /// <summary>
     /// None means no finished reader run has been judged yet.
     /// </summary>
@@ -296,21 +295,6 @@ namespace Expedition.PlayerLauncher.Ordinary
         Interrupted,
         Failed,
         Unverified
-    }
-
-    internal enum SessionStage
-    {
-        Idle,
-        Preparing,
-        Running,
-        PausePending,
-        Paused,
-        ResumePending,
-        AwaitingPose,
-        StopPending,
-        Stopping,
-        Cleanup,
-        Ended
     }
 
     /// <summary>
