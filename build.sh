@@ -63,7 +63,7 @@ build 001_Expedition/Entry/ExpeditionMapAssistant.csproj
 if [ "${1:-}" = test ]; then
   passed=0; failed=0; status=0
   for project in tests/*/*.Tests.csproj; do
-    dotnet test "$project" -nologo -v q 2>&1 | tee out/test.log || status=1
+    dotnet test "$project" -nologo 2>&1 | tee out/test.log || status=1
     counts=$(grep -oP 'Failed: +\K[0-9]+, Passed: +[0-9]+' out/test.log | tail -1 || true)
     [ -n "$counts" ] || { status=1; continue; }
     failed=$((failed + ${counts%%,*})); passed=$((passed + ${counts##* }))
