@@ -59,4 +59,4 @@ static class CleanEntry
     }
   }
 }
-static class CleanPins { internal const string EntrySha = "B4E5DF3235952251DC6A100B01386E03984196F0E78FF734839C5AA6BB105A9A"; }
+static class CleanPins { internal const string EntrySha = "DDC37FAB03ABFB8964724A38FF8F1EDD74F9C2AEB88BADE747E744D80FA4136D"; }

@@ -76,14 +76,14 @@ namespace ExpeditionMapOverlay
         internal void Receive(string line)
         {
             if (done) return;
-            try { if (!Handle(line)) Finish(0); }
+            try { if (!Take(line)) Finish(0); }
             catch { Finish(1); }
         }
 
         /// <summary>
         /// Returns false for end. Any broken line, lapsed grant or refused state message throws.
         /// </summary>
-        bool Handle(string line)
+        bool Take(string line)
         {
             if (grant == null)
             {

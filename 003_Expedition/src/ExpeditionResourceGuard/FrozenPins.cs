@@ -3,7 +3,7 @@ namespace ExpeditionResourceGuard {
   /// These hashes are compared as uppercase hex without separators.
   /// </summary>
   internal static class FrozenPins {
-    internal const string HostSha256 = "521DA29A1B8B668B1B533E70ED773CC476AD1DE93BA5FB31D97008BC42C4A60C";
-    internal const string ChildSha256 = "F3BECEEF2D3DDC9889451FA252AAECC6E0F93301B652FE417EBC4ECAE1AA4E37";
+    internal const string HostSha256 = "F1F13B252AE3493B90394DAEEDCD199D7B41010E533A09DFC3AB310DA42D4E10";
+    internal const string ChildSha256 = "33563739FBEA6245F091236EC340BBC219BD20CD19E6EB795543349D0948F4EB";
   }
 }
