@@ -59,4 +59,4 @@ static class CleanEntry
     }
   }
 }
-static class CleanPins { internal const string EntrySha = "DDC37FAB03ABFB8964724A38FF8F1EDD74F9C2AEB88BADE747E744D80FA4136D"; }
+static class CleanPins { internal const string EntrySha = "7FEBC2C9AB37CCE301998FB9AA155CD17256ED4086DB227F597F88A8A5469AED"; }

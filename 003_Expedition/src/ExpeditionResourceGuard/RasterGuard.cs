@@ -314,8 +314,7 @@ namespace ExpeditionResourceGuard {
             if (player != null && !LauncherWire.Error(player)) player = "assistant-stopped";
             if (folder != null) {
                 try {
-                    using (FileStream stream = new FileStream(Path.Combine(folder, "guard.json"), FileMode.CreateNew, FileAccess.Write, FileShare.Read)) {
-                        byte[] bytes = new UTF8Encoding(false).GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new {
+                    PairPipe.Report(folder, "guard.json", new {
                             schema = "expedition.resource-guard.report.v1", runId = run, mode = "ordinary-confirmed-self-only", scenario = scenario,
                             hostSha256 = pinned[0], childSha256 = pinned[1], runtimeSha256 = pinned[2], manifestSha256 = pinned[3], catalogueSha256 = pinned[3],
                             launcherManifestSha256 = launcher == null ? null : launcher.PackageManifestSha, launcherChannelUsed = launcher != null,
@@ -333,9 +332,7 @@ namespace ExpeditionResourceGuard {
                             sourceFactoriesObserved = factories, sourceConstructorsObserved = constructors, sourceAttachesObserved = attaches,
                             sourceReadsObserved = reads, sourceDoneReads = doneReads, hostFailureNoticeReceived = notice,
                             cleanupErrors = cleanupErrors
-                        }));
-                        stream.Write(bytes, 0, bytes.Length);
-                    }
+                        });
                 } catch { clean = false; }
             }
             if (launcher != null) launcher.TryFinal(clean, player, 100);
