@@ -95,8 +95,10 @@ static int ended(pid_t pid, uint32_t *code, int *known)
     int gone = !state || state == 'Z' || state == 'X';
     *known = 0;
     if (load("exit", pid, &record, sizeof record) && (gone || record.start == start)) {
+        /* Ended but not yet reaped by its monitor, which records it at once: waits for that. */
+        for (int tries = 0; gone && !record.done && process_alive(record.monitor, 0) && tries < 1000; tries++)
+            if (usleep(1000) < 0 || !load("exit", pid, &record, sizeof record)) break;
         if (record.done) { *code = record.code; *known = 1; return 1; }
-        /* Ended but not yet reaped by its monitor, which records it at once. */
         return gone && !process_alive(record.monitor, 0);
     }
     return gone;
@@ -190,6 +192,9 @@ static void monitor_main(int report, char **argv, const char *directory, const c
         record.start = image.start;
         snprintf(image.path, sizeof image.path, "%s", program);
         state_path(path, "kill", child);
+        unlink(path);
+        /* A record of an earlier process with this pid is no longer true. */
+        state_path(path, "member", child);
         unlink(path);
         store("image", child, &image, sizeof image);
         store("exit", child, &record, sizeof record);
