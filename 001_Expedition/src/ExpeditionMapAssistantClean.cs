@@ -59,4 +59,4 @@ static class CleanEntry
     }
   }
 }
-static class CleanPins { internal const string EntrySha = "7FEBC2C9AB37CCE301998FB9AA155CD17256ED4086DB227F597F88A8A5469AED"; }
+static class CleanPins { internal const string EntrySha = "9123873E0189F1A9DED33D53CE8FA230043A3F6420022841D94440B8F8F33FB9"; }

@@ -52,7 +52,6 @@ namespace ExpeditionResourceGuard {
         private readonly GuardSupport.BoundedLines hostLines = new GuardSupport.BoundedLines();
         private readonly List<FileStream> pins = new List<FileStream>();
         private readonly List<string> cleanupErrors = new List<string>();
-        private readonly string[] pinned = new string[4];
         private SessionLauncherChannel launcher;
         internal PipeStream HostPipe;
         internal NativeJob.ProcessInfo Started;
@@ -77,10 +76,10 @@ namespace ExpeditionResourceGuard {
                 string hostPath = Path.Combine(root, "RasterHost.exe");
                 // A part missing or changed since the build leaves the package unusable.
                 try {
-                    Pin(0, hostPath, FrozenPins.HostSha256);
-                    Pin(1, Path.Combine(root, "RasterOverlay.exe"), FrozenPins.ChildSha256);
-                    Pin(2, Path.Combine(root, "TileRuntime.dll"), RasterPins.RuntimeSha);
-                    Pin(3, Path.Combine(root, "catalogue.json"), RasterPins.ManifestSha);
+                    Pin(hostPath, FrozenPins.HostSha256);
+                    Pin(Path.Combine(root, "RasterOverlay.exe"), FrozenPins.ChildSha256);
+                    Pin(Path.Combine(root, "TileRuntime.dll"), RasterPins.RuntimeSha);
+                    Pin(Path.Combine(root, "catalogue.json"), RasterPins.ManifestSha);
                 } catch (Exception) { throw new GuardFailure("package-unavailable"); }
                 MakeJob();
                 // The pipe exists and waits before the host starts, so the host can connect as
@@ -114,7 +113,7 @@ namespace ExpeditionResourceGuard {
 
         private void Check() { grant.CheckCurrent(); }
 
-        private void Pin(int slot, string path, string sha) { pins.Add(GuardSupport.Pin(path, sha)); pinned[slot] = sha; }
+        private void Pin(string path, string sha) { pins.Add(GuardSupport.Pin(path, sha)); }
 
         /// <summary>
         /// Makes the job with exactly the limits VerifyLimits confirms, read back from the job, and
@@ -181,13 +180,16 @@ namespace ExpeditionResourceGuard {
 
         /// <summary>
         /// A launcher command waits for ATTACH, before which the host reads no commands; only one
-        /// may be unanswered at a time.
+        /// may be unanswered at a time. A stop before ATTACH is answered at once and ends the
+        /// session, which has not begun, as user-stopped.
         /// </summary>
         internal void Command(PlayerCommand command, string line) {
             if (pendingAction != null) throw new GuardFailure("launcher-command-overlap");
             pendingAction = command.IsView ? "view" : command.Action;
             pendingSequence = command.Sequence;
-            if (attaches > 0) GuardSupport.Send(HostPipe, line, 100); else held = line;
+            if (attaches > 0) GuardSupport.Send(HostPipe, line, 100);
+            else if (command.Action == "stop") { launcher.Status("stopping", pendingSequence, null); throw new GuardFailure("user-stopped"); }
+            else held = line;
         }
 
         private static uint Number(string text) {
@@ -316,7 +318,7 @@ namespace ExpeditionResourceGuard {
                 try {
                     PairPipe.Report(folder, "guard.json", new {
                             schema = "expedition.resource-guard.report.v1", runId = run, mode = "ordinary-confirmed-self-only", scenario = scenario,
-                            hostSha256 = pinned[0], childSha256 = pinned[1], runtimeSha256 = pinned[2], manifestSha256 = pinned[3], catalogueSha256 = pinned[3],
+                            hostSha256 = FrozenPins.HostSha256, childSha256 = FrozenPins.ChildSha256, runtimeSha256 = RasterPins.RuntimeSha, manifestSha256 = RasterPins.ManifestSha, catalogueSha256 = RasterPins.ManifestSha,
                             launcherManifestSha256 = launcher == null ? null : launcher.PackageManifestSha, launcherChannelUsed = launcher != null,
                             launcherPeerVerified = launcher != null && launcher.PeerVerified, launcherBeginAccepted = launcher != null && launcher.BeginAccepted,
                             successfulCompletion = clean, stopReason = clean ? "completed" : reason ?? failure ?? "host-failed", playerErrorCode = player,

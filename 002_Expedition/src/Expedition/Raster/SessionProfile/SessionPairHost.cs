@@ -338,7 +338,7 @@ namespace Expedition.Raster.SessionProfile
                 };
                 // Per observation: builds a package with the catalogue identity and the fixed
                 // hash, renders it with Engine.Frame, stamps it through the context producer with
-                // host time and sends it; check runs after the send.
+                // host time and sends it; check runs after the send, also when the send failed.
                 Action<Observation, int> send = delegate(Observation observation, int sequence)
                 {
                     MapPackage empty = new MapPackage();
@@ -346,8 +346,8 @@ namespace Expedition.Raster.SessionProfile
                     empty.Sha256 = "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A";
                     string portable = Engine.Frame(observation, empty,
                         live ? "live" : "replay", sequence, gate);
-                    PairPipe.SendJson(frames, context.Frame(portable, gate.Clock.UnixMs));
-                    check();
+                    try { PairPipe.SendJson(frames, context.Frame(portable, gate.Clock.UnixMs)); }
+                    finally { check(); }
                     sends += 1;
                 };
                 executor = new SessionExecutor(grant, gate, factory, window, send);
