@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Expedition.Raster.PortableProfile;
 using Expedition.Raster.SessionProfile;
 using ExpeditionMap.Portable;
@@ -88,7 +89,9 @@ public class LiveSourceTests : IDisposable
         Assert.Equal("selected-game-mismatch", Code(options));
         other.Kill(); other.WaitForExit();
         File.Copy("/bin/sleep", Path.Combine(Folder("D:"), "Expedition Into Darkness.exe"), true);
-        Play("D:", arguments: "30");
+        Process sleeper = Play("D:", arguments: "30");
+        // Until its exec is done, the process is still a copy of the test.
+        while (!File.ReadAllText("/proc/" + sleeper.Id + "/cmdline").Contains("Expedition Into Darkness.exe")) Thread.Sleep(10);
         Assert.Equal("access-unavailable", Code(options));
         File.WriteAllText(Manifest, File.ReadAllText(Manifest).Replace("25132541", "25132540"));
         Assert.Equal("game-version-unsupported", Code(options));

@@ -6,11 +6,8 @@
  */
 using System;
 using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Expedition.PlayerWire;
@@ -66,41 +63,6 @@ namespace Overlay.Tests
             public void Dispose() { Stopped = true; if (!Window.HasExited) Window.Kill(); pipe.Dispose(); }
         }
 
-        /// <summary>A screenshot of the whole display as ARGB values, row by row.</summary>
-        sealed class Shot
-        {
-            internal int Width; internal int[] Pixels;
-            internal Shot()
-            {
-                string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
-                Process.Start(new ProcessStartInfo("import", "-window root " + path) { UseShellExecute = false }).WaitForExit();
-                using (Bitmap image = new Bitmap(path))
-                {
-                    BitmapData data = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                    Width = image.Width; Pixels = new int[image.Width * image.Height];
-                    Marshal.Copy(data.Scan0, Pixels, 0, Pixels.Length);
-                    image.UnlockBits(data);
-                }
-                File.Delete(path);
-            }
-            internal int At(double x, double y) { return Pixels[(int)y * Width + (int)x]; }
-            /// <summary>Left, top, right and bottom of the pixels of one colour; right is -1 when there are none.</summary>
-            internal int[] Box(int colour)
-            {
-                int[] box = { int.MaxValue, int.MaxValue, -1, -1 };
-                for (int i = 0; i < Pixels.Length; i++)
-                    if (Pixels[i] == colour) { box[0] = Math.Min(box[0], i % Width); box[1] = Math.Min(box[1], i / Width); box[2] = Math.Max(box[2], i % Width); box[3] = Math.Max(box[3], i / Width); }
-                return box;
-            }
-        }
-
-        static readonly int Marker = Color.Yellow.ToArgb();
-        static int LayerColour(int layer) { using (Bitmap map = new Bitmap(Path.Combine(TestSupport.Resources, "maps", "display-0" + layer, "map.png"))) return map.GetPixel(0, 0).ToArgb(); }
-        /// <summary>In the overview the map fills its box, 160 m a side, so a world X/Z has one pixel.</summary>
-        static int At(Shot shot, int[] map, double x, double z)
-        {
-            return shot.At(map[0] + x / 160 * (map[2] - map[0] + 1), map[1] + z / 160 * (map[3] - map[1] + 1));
-        }
         static string View(Host host, long sequence, string action, double density, string sha)
         {
             host.Send(SessionViewPacket.Write(new PlayerCommand(sequence, action, SessionClock.UnixNow(), true, density), CatalogPins.CatalogueSha).Replace(CatalogPins.CatalogueSha, sha));
@@ -124,22 +86,22 @@ namespace Overlay.Tests
                 Assert.Equal("VIEWRESULT2 0 applied", View(host, 0, "overview", 0, CatalogPins.CatalogueSha));
                 Thread.Sleep(800);
                 Shot first = new Shot();
-                layer0 = first.Box(LayerColour(0));
+                layer0 = first.Box(Shot.LayerColour(0));
                 Assert.Equal(layer0[2] - layer0[0], layer0[3] - layer0[1]);
-                Assert.Equal(Marker, At(first, layer0, 80.9, 72.1));
+                Assert.Equal(Shot.Marker, first.At(layer0, 80.9, 72.1));
                 host.Target = new[] { 120.0, 1.1, 100.0 };
                 Thread.Sleep(800);
                 Shot moved = new Shot();
-                Assert.Equal(Marker, At(moved, layer0, 120, 100));
-                Assert.Equal(LayerColour(0), At(moved, layer0, 80.9, 72.1));
+                Assert.Equal(Shot.Marker, moved.At(layer0, 120, 100));
+                Assert.Equal(Shot.LayerColour(0), moved.At(layer0, 80.9, 72.1));
                 // Three floors up the height index names layer 3, and the window draws its map.
                 host.Target = new[] { 120.0, 13.1, 100.0 };
                 Thread.Sleep(800);
                 Shot upstairs = new Shot();
-                Assert.Equal(-1, upstairs.Box(LayerColour(0))[2]);
-                layer3 = upstairs.Box(LayerColour(3));
+                Assert.Equal(-1, upstairs.Box(Shot.LayerColour(0))[2]);
+                layer3 = upstairs.Box(Shot.LayerColour(3));
                 Assert.Equal(layer0, layer3);
-                Assert.Equal(Marker, At(upstairs, layer3, 120, 100));
+                Assert.Equal(Shot.Marker, upstairs.At(layer3, 120, 100));
 
                 string[] actions = { "restore-follow", "route-auto", "route-four-maidens", "route-library", "route-library-center", "route-abbey", "route-masonry-rope", "route-library-crack", "language-zh", "language-en" };
                 Assert.Equal("VIEWRESULT2 1 applied", View(host, 1, "follow-zoom", 16, CatalogPins.CatalogueSha));
@@ -151,15 +113,15 @@ namespace Overlay.Tests
                 Assert.Equal("STATEACK 0 pause", host.Line());
                 Thread.Sleep(300);
                 Shot paused = new Shot();
-                Assert.Equal(-1, paused.Box(LayerColour(3))[2]);
-                Assert.Equal(-1, paused.Box(Marker)[2]);
+                Assert.Equal(-1, paused.Box(Shot.LayerColour(3))[2]);
+                Assert.Equal(-1, paused.Box(Shot.Marker)[2]);
                 host.Send(SessionRenderControl.Write(1, "resume", SessionClock.UnixNow(), grant.ElapsedMilliseconds()));
                 Assert.Equal("STATEACK 1 resume", host.Line());
                 lock (host.Sync) { producer.Resume(); host.Paused = false; }
                 Thread.Sleep(800);
                 Shot resumed = new Shot();
-                Assert.NotEqual(-1, resumed.Box(LayerColour(3))[2]);
-                Assert.NotEqual(-1, resumed.Box(Marker)[2]);
+                Assert.NotEqual(-1, resumed.Box(Shot.LayerColour(3))[2]);
+                Assert.NotEqual(-1, resumed.Box(Shot.Marker)[2]);
 
                 host.Stopped = true;
                 Thread.Sleep(200);
