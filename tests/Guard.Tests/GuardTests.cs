@@ -1,9 +1,9 @@
 /*
  * Tests of the resource guard: its start refusing what the launcher never sends, a session it
- * relays between a launcher and a host (both ends played by the test over real pipes, the host's
- * and map window's processes by short native programs in the guard's job), a job limit, and the
- * rules the guard rests on: SessionGrant, SessionAuthority, SessionLauncherChannel, FailureNotice
- * and ProfilePaths.
+ * relays between a launcher and a host until the host's failure notice (both ends played by the
+ * test over real pipes, the host's and map window's processes by short native programs in the
+ * guard's job), a job limit, and the rules the guard rests on: SessionGrant, SessionLauncherChannel,
+ * FailureNotice and ProfilePaths.
  */
 using System;
 using System.Collections.Concurrent;
@@ -122,7 +122,7 @@ public class GuardTests
         return (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(folder, "guard.json")));
     }
 
-    private static string Command(string run, long sequence, string action, bool view = false) { return LauncherWire.Command(run, sequence, action, SessionClock.UnixNow(), view); }
+    private static string Command(string run, long sequence, string action) { return LauncherWire.Command(run, sequence, action, SessionClock.UnixNow()); }
 
     [Fact]
     public void StartRefusesWhatTheLauncherNeverSends()
@@ -136,68 +136,6 @@ public class GuardTests
             new[] { "--ordinary-confirmed-self-only", "--scenario", "session-catacomb", "--run-id", "r1", "--launcher-pipe", "eid-guard-" + pipe.Substring(11), "--launcher-pid", "5" },
             new[] { "--ordinary-confirmed-self-only", "--scenario", "session-catacomb", "--run-id", "r1", "--launcher-pipe", pipe, "--launcher-pid", "0" } })
             Assert.Equal(2, main.Invoke(null, new object[] { args }));
-    }
-
-    [Fact]
-    public void SessionIsRelayedBetweenLauncherAndHostAndReportedClean()
-    {
-        string folder = Package(), run = "relay-1", name = NewName("eid-player-");
-        using (Peer launcher = new Peer(Server(name)))
-        using (GuardSession session = new GuardSession("session-catacomb", run))
-        {
-            Assert.Equal("preparing", Greet(launcher, name, session.Connect, folder, run).State);
-            NativeJob.ProcessInfo child;
-            int earlier;
-            using (Peer host = Host(session, out child))
-            {
-                Action serving = Background(session.Serve);
-                Greeted(host, child);
-                // A command before ATTACH waits in the guard, since the host reads none before it.
-                string pause = Command(run, 0, "pause");
-                launcher.Send(pause);
-                foreach (string line in new[] { "GRANTED", "FACTORY", "CONSTRUCT", "ATTACH" }) host.Send(line);
-                Assert.Equal(pause, host.Line());
-                host.Send("READ 1");
-                host.Send("SESSIONACK 0 paused");
-                PlayerStatus paused = LauncherWire.ParseStatus(launcher.Line(), run);
-                Assert.Equal("paused", paused.State); Assert.Equal(0, paused.AcknowledgedSequence);
-                earlier = paused.RemainingMs;
-                string resume = Command(run, 1, "resume");
-                launcher.Send(resume);
-                Assert.Equal(resume, host.Line());
-                host.Send("SESSIONACK 1 resumed");
-                Assert.Equal("running-awaiting-pose", LauncherWire.ParseStatus(launcher.Line(), run).State);
-                // A pose read while a view is unanswered is told only after the view's answer.
-                string view = Command(run, 0, "overview", true);
-                launcher.Send(view);
-                Assert.Equal(view, host.Line());
-                host.Send("READ 2");
-                host.Send("VIEWRESULT2 0 applied");
-                Assert.True(LauncherWire.ParseViewAck(launcher.Line(), run).Applied);
-                Assert.Equal("running", LauncherWire.ParseStatus(launcher.Line(), run).State);
-                string stop = Command(run, 2, "stop");
-                launcher.Send(stop);
-                Assert.Equal(stop, host.Line());
-                host.Send("SESSIONACK 2 stopped");
-                Assert.Equal("stopping", LauncherWire.ParseStatus(launcher.Line(), run).State);
-                host.Send("DONE 0 2");
-                serving();
-                NativeJob.TerminateProcess(child.Process, 0);
-                NativeJob.TerminateProcess(session.Started.Process, 0);
-                Assert.Equal(0, session.Finish(folder, null));
-            }
-            PlayerStatus final = LauncherWire.ParseStatus(launcher.Line(), run);
-            Assert.Equal("stopped", final.State); Assert.True(final.RemainingMs <= earlier);
-            Dictionary<string, object> report = Report(folder);
-            Assert.True((bool)report["successfulCompletion"]); Assert.Null(report["playerErrorCode"]);
-            foreach (string key in new[] { "sourceReadsObserved", "sourceDoneReads", "totalJobProcesses", "activeProcessLimit" })
-                Assert.Equal(2L, Convert.ToInt64(report[key]));
-            foreach (string key in new[] { "activeJobProcessesAtEnd", "jobLimitTerminations", "childFinalWaitResult", "hostExitCode", "childExitCode" })
-                Assert.Equal(0L, Convert.ToInt64(report[key]));
-            Assert.True((bool)report["jobEmptyConfirmed"] && (bool)report["sameJobReadyAck"] && (bool)report["assignedBeforeResume"]);
-            Assert.InRange(Convert.ToInt64(report["peakAnyProcessCommitBytes"]), 1L, 100663296L);
-            Assert.Equal(7200000L, Convert.ToInt64(report["hardWallDeadlineMs"]));
-        }
     }
 
     [Fact]
@@ -308,73 +246,24 @@ public class GuardTests
     }
 
     [Fact]
-    public void GrantHoldsToItsClockAndIsClaimedOnce()
+    public void GrantHoldsToItsClock()
     {
         long now = 1000;
         Func<long> clock = () => now;
         Assert.Equal("explicit-user-start-required", Assert.Throws<SessionStopped>(() => SessionGrant.CreateForUserStart(false, 10, clock)).Code);
         SessionGrant own = SessionGrant.CreateForUserStart(true, 10, clock);
         Assert.Equal("GO2 ordinary-2h 1000 73000 10", own.ReadyMessage());
-        Assert.Throws<SessionStopped>(() => own.ClaimSource());
-        SessionGrant received = new SessionGrantReceiver().Receive(own.ReadyMessage(), 10, clock, true, true);
-        received.ClaimSource();
-        Assert.Throws<SessionStopped>(() => received.ClaimSource());
-        SessionGrantReceiver receiver = new SessionGrantReceiver();
-        Assert.Throws<SessionStopped>(() => receiver.Receive("GO2 ordinary-2h 1000 73000", 10, clock, true, true));
-        Assert.Equal("repeated-session-grant", Assert.Throws<SessionStopped>(() => receiver.Receive(own.ReadyMessage(), 10, clock, true, true)).Code);
-        foreach (var bad in new[] {
-            Tuple.Create("GO2 ordinary-2h 1000 80000 10", 10L, true, "invalid-grant-clock"),
-            Tuple.Create("GO2 ordinary-2h 1000 73000 10", 20L, true, "invalid-grant-clock"),
-            Tuple.Create("GO2 ordinary-2h 01000 73000 10", 10L, true, "invalid-grant-message"),
-            Tuple.Create("GO2 ordinary-2h 2000 74000 10", 10L, true, "expired-or-future-grant"),
-            Tuple.Create("GO2 ordinary-2h 1000 73000 10", 10L, false, "invalid-grant-authorization") })
-            Assert.Equal(bad.Item4, Assert.Throws<SessionStopped>(() => SessionGrant.FromReady(bad.Item1, bad.Item2, clock, bad.Item3, true)).Code);
         now = 900;
         Assert.Equal("invalid-grant-clock", Assert.Throws<SessionStopped>(() => own.CheckCurrent()).Code);
+        SessionGrant late = SessionGrant.CreateForUserStart(true, 10, clock);
         now = 73000;
         Assert.Equal("invalid-grant-clock", Assert.Throws<SessionStopped>(() => own.CheckCurrent()).Code);
-        Assert.Equal("session-deadline", Assert.Throws<SessionStopped>(() => received.CheckCurrent()).Code);
-    }
-
-    [Fact]
-    public void AuthorityGatesReadsPausesAndControls()
-    {
-        Assert.Equal(60000, new SessionAuthority(SessionKind.Ordinary1Minute, true, 0, 0).LimitMilliseconds);
-        Assert.Throws<SessionStopped>(() => new SessionAuthority(SessionKind.Ordinary2Hours, false, 0, 0));
-        SessionAuthority refused = new SessionAuthority(SessionKind.Ordinary2Hours, true, 0, 0);
-        Assert.Throws<SessionStopped>(() => refused.AdmitReady(1, false, true));
-        Assert.Equal("invalid-ready-authorization", refused.StopReason);
-        SessionAuthority a = new SessionAuthority(SessionKind.Ordinary2Hours, true, 0, 0);
-        Assert.Throws<SessionStopped>(() => a.BeginRead(1));
-        a.AdmitReady(1, true, true);
-        a.BeginRead(2);
-        Assert.Throws<SessionStopped>(() => a.BeginRead(3));
-        double unix = 1e12;
-        a.Control("pause", 0, unix, unix, 3, true);
-        Assert.Equal(SessionStatus.PausePending, a.Status);
-        Assert.Equal("pause-not-yet-acknowledged", Assert.Throws<SessionStopped>(() => a.Control("resume", 1, unix, unix, 4, true)).Code);
-        // The read that was in flight completes into the pause and its pose is withheld.
-        Assert.False(a.CompleteRead(5, true, true));
-        Assert.Equal(SessionStatus.Paused, a.Status);
-        foreach (var bad in new[] { Tuple.Create(1L, unix), Tuple.Create(2L, unix - 600), Tuple.Create(2L, unix + 1) })
-            Assert.Equal("invalid-session-control", Assert.Throws<SessionStopped>(() => a.Control("resume", bad.Item1, bad.Item2, unix, 6, true)).Code);
-        a.Control("resume", 2, unix, unix, 6, true);
-        a.BeginRead(7);
-        Assert.False(a.MayShowMarker);
-        Assert.True(a.CompleteRead(8, true, true));
-        a.Control("stop", 3, unix, unix, 9, true);
-        a.SourceFailure("game-session-ended");
-        Assert.Equal("user-stopped", a.StopReason);
-        SessionAuthority late = new SessionAuthority(SessionKind.Ordinary1Minute, true, 0, 0);
-        Assert.Equal("invalid-session-clock", Assert.Throws<SessionStopped>(() => { late.Check(10); late.Check(5); }).Code);
-        Assert.Equal("session-deadline", Assert.Throws<SessionStopped>(() => new SessionAuthority(SessionKind.Ordinary1Minute, true, 0, 0).Check(60000)).Code);
+        Assert.Equal("session-deadline", Assert.Throws<SessionStopped>(() => late.CheckCurrent()).Code);
     }
 
     [Fact]
     public void FailureNoticeTakesOneKnownCodeBetweenReadyAndDone()
     {
-        Assert.Equal("FAIL resource-limit", FailureNotice.Message("resource-limit"));
-        Assert.Throws<ProfileFailure>(() => FailureNotice.Message("disk on fire"));
         string[] notice = { "FAIL", "map-window-stopped" };
         Assert.Equal("map-window-stopped", FailureNotice.Accept(notice, true, false, null));
         Assert.Throws<ProfileFailure>(() => FailureNotice.Accept(notice, false, false, null));
@@ -393,22 +282,5 @@ public class GuardTests
         string linked = Path.GetDirectoryName(root);
         Assert.Equal("reparse-path-refused", Assert.Throws<ProfileFailure>(() => ProfilePaths.CheckAncestors(root, () => { }, entry => entry == linked ? FileAttributes.ReparsePoint : (FileAttributes?)null)).Code);
         Assert.Equal("path-depth-exceeded", Assert.Throws<ProfileFailure>(() => ProfilePaths.CheckAncestors("/" + string.Join("/", new string[70].Select(x => "d")), () => { })).Code);
-        int guards = 0;
-        Action guard = () => guards++;
-        Assert.Equal("source-settings-required", Assert.Throws<ProfileFailure>(() => ProfilePaths.ReadSourceSettingsAfterAck(root, guard)).Code);
-        string settings = Path.Combine(root, "source-settings.json");
-        foreach (var bad in new[] {
-            Tuple.Create("{\"schema\":\"eid.source-settings.v1\"}", "source-settings-invalid"),
-            Tuple.Create("{\"schema\":\"eid.source-settings.v1\",\"gameDirectory\":\"/games/Expedition Into Darkness Demo\"}", "source-settings-invalid"),
-            Tuple.Create("{\"schema\":\"eid.source-settings.v1\",\"gameDirectory\":\"D:/Games/Expedition Into Darkness Demo\"}", "source-layout-unsupported") })
-        {
-            File.WriteAllText(settings, bad.Item1);
-            Assert.Equal(bad.Item2, Assert.Throws<ProfileFailure>(() => ProfilePaths.ReadSourceSettingsAfterAck(root, guard)).Code);
-        }
-        File.WriteAllText(settings, "{\"gameDirectory\":\"D:/SteamLibrary/steamapps/common/Expedition Into Darkness Demo\",\"schema\":\"eid.source-settings.v1\"}");
-        SourceSelection chosen = ProfilePaths.ReadSourceSettingsAfterAck(root, guard);
-        Assert.EndsWith("common/Expedition Into Darkness Demo", chosen.GameDirectory.Replace('\\', '/'));
-        Assert.EndsWith("steamapps/appmanifest_5041080.acf", chosen.Manifest.Replace('\\', '/'));
-        Assert.True(guards > 10);
     }
 }

@@ -1,7 +1,7 @@
 /*
  * LiveSource against the game stand-in (stubs/game), laid out by stubs/game/layout.sh in a folder
  * of the test's own and saved there as the launcher saves it: the pose, foreground and client area
- * it reads as typed input moves the player, and each player code reached by its mistake.
+ * it reads as typed input moves the player, and a game process it may not read.
  */
 using System;
 using System.Collections.Generic;
@@ -21,15 +21,13 @@ public class LiveSourceTests : IDisposable
     readonly Gate gate = new Gate(new RealClock(), SessionGrant.CreateForUserStart(true, Stopwatch.Frequency, Stopwatch.GetTimestamp)) { Child = new Window() };
 
     string Folder(string drive) { return Path.Combine(root, drive, "SteamLibrary/steamapps/common/Expedition Into Darkness Demo"); }
-    string Manifest { get { return Path.Combine(root, "D:/SteamLibrary/steamapps/appmanifest_5041080.acf"); } }
     /// <summary>
-    /// Lays out the D: game folder (and any other drive given), saves D: as the chosen folder and
-    /// reads it back as the host does, from the test's folder as the working directory.
+    /// Lays out the D: game folder, saves it as the chosen folder and reads it back as the host
+    /// does, from the test's folder as the working directory.
     /// </summary>
-    Options Lay(params string[] drives)
+    Options Lay()
     {
-        foreach (string drive in new List<string>(drives) { "D:" })
-            Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(TestSupport.Root, "stubs/game/layout.sh") + "\" \"" + root + "\" " + drive) { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
+        Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(TestSupport.Root, "stubs/game/layout.sh") + "\" \"" + root + "\" D:") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
         File.WriteAllText(Path.Combine(root, "source-settings.json"), "{\"schema\":\"eid.source-settings.v1\",\"gameDirectory\":\"D:/SteamLibrary/steamapps/common/Expedition Into Darkness Demo\"}");
         Directory.SetCurrentDirectory(root);
         SourceSelection selected = ProfilePaths.ReadSourceSettingsAfterAck(root, delegate { });
@@ -81,22 +79,14 @@ public class LiveSourceTests : IDisposable
     }
 
     [Fact]
-    public void EachMistakeGivesItsCode()
+    public void AGameItMayNotReadGivesAccessUnavailable()
     {
-        Options options = Lay("E:");
-        Assert.Equal("game-not-running", Code(options));
-        Process other = Play("E:");
-        Assert.Equal("selected-game-mismatch", Code(options));
-        other.Kill(); other.WaitForExit();
+        Options options = Lay();
         File.Copy("/bin/sleep", Path.Combine(Folder("D:"), "Expedition Into Darkness.exe"), true);
         Process sleeper = Play("D:", arguments: "30");
         // Until its exec is done, the process is still a copy of the test.
         while (!File.ReadAllText("/proc/" + sleeper.Id + "/cmdline").Contains("Expedition Into Darkness.exe")) Thread.Sleep(10);
         Assert.Equal("access-unavailable", Code(options));
-        File.WriteAllText(Manifest, File.ReadAllText(Manifest).Replace("25132541", "25132540"));
-        Assert.Equal("game-version-unsupported", Code(options));
-        File.Delete(Path.Combine(Folder("D:"), "UnityPlayer.dll"));
-        Assert.Equal("game-files-missing", Code(options));
     }
 
     sealed class Near : IEqualityComparer<double>

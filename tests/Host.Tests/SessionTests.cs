@@ -1,14 +1,16 @@
 /*
  * The host's session engine and the rules under it: SessionExecutor's reads, pause, resume, stop
- * and failures; SessionFrameBudget's pace; SessionControlPacket's form and order; Engine.Frame read
- * back by Wire.ParsePose; ContextProducer's layer from the package's height index; PlayerErrors.
- * The grant runs on ticks the test moves.
+ * and failures; SessionFrameBudget's pace; SessionControlPacket's form and order; the guard's grant
+ * line (SessionGrantReceiver); the launcher's commands (PlayerCommandGate); the saved game folder
+ * (ProfilePaths); Engine.Frame read back by Wire.ParsePose; ContextProducer's layer from the
+ * package's height index; PlayerErrors. The grant runs on ticks the test moves.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using Expedition.PlayerWire;
 using Expedition.Raster.Context;
 using Expedition.Raster.PortableProfile;
 using Expedition.Raster.SessionProfile;
@@ -156,6 +158,74 @@ public class SessionTests
         Assert.True(executor.Status == SessionStatus.Stopped && !executor.ActualReadInFlight);
         window.Alive = false;
         Assert.Equal("map-window-stopped", PlayerErrors.From(Assert.Throws<HostStop>(() => Step(executor, delegate { }))));
+    }
+
+    [Fact]
+    public void GrantLineMustMatchThisClockAndComeOnce()
+    {
+        string go = "GO2 ordinary-2h 5000 " + (5000 + Frequency * 7200) + " " + Frequency;
+        foreach (var bad in new[] {
+            Tuple.Create(go.Replace(" 5000 ", " 6000 "), Frequency, true, "invalid-grant-clock"),
+            Tuple.Create(go, Frequency * 2, true, "invalid-grant-clock"),
+            Tuple.Create(go.Replace(" 5000 ", " 05000 "), Frequency, true, "invalid-grant-message"),
+            Tuple.Create("GO2 ordinary-2h 6000 " + (6000 + Frequency * 7200) + " " + Frequency, Frequency, true, "expired-or-future-grant"),
+            Tuple.Create(go, Frequency, false, "invalid-grant-authorization") })
+            Assert.Equal(bad.Item4, Assert.Throws<SessionStopped>(() => new SessionGrantReceiver().Receive(bad.Item1, bad.Item2, () => ticks, bad.Item3, true)).Code);
+        // A first line that fails still uses up the receiver.
+        SessionGrantReceiver receiver = new SessionGrantReceiver();
+        Assert.Equal("invalid-grant-message", Assert.Throws<SessionStopped>(() => receiver.Receive("GO2 ordinary-2h 5000", Frequency, () => ticks, true, true)).Code);
+        Assert.Equal("repeated-session-grant", Assert.Throws<SessionStopped>(() => receiver.Receive(go, Frequency, () => ticks, true, true)).Code);
+    }
+
+    [Fact]
+    public void GateTakesFreshOrderedCommandsFromTheOwnedPeerOnly()
+    {
+        PlayerCommandGate gate = new PlayerCommandGate();
+        gate.Accept(LauncherWire.Command("run-1", 0, "overview", 1000, true), "run-1", 1100, 1, true);
+        foreach (Action bad in new Action[] {
+            () => gate.Accept(LauncherWire.Command("run-1", 1, "overview", 1080, true), "run-1", 1100, 2, true),
+            () => gate.Accept(LauncherWire.Command("run-1", 0, "pause", 1000), "run-1", 1501, 2, true),
+            () => gate.Accept(LauncherWire.Command("run-1", 0, "pause", 1000), "run-1", 1100, 2, false),
+            () => gate.Accept(LauncherWire.Command("run-1", 0, "pause", 1000), "run-1", 1100, 0.5, true) })
+            Assert.Throws<LauncherWireError>(bad);
+        gate.Accept(LauncherWire.Command("run-1", 0, "pause", 1200), "run-1", 1300, 2, true);
+        Assert.Throws<LauncherWireError>(() => gate.Accept(LauncherWire.Command("run-1", 0, "stop", 1250), "run-1", 1300, 3, true));
+        Assert.Equal(2, gate.Accepted);
+    }
+
+    [Fact]
+    public void SavedGameFolderIsReadUnderTheGuardAndRefusedWhenInvalid()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "eid-settings-" + Guid.NewGuid().ToString("N")), settings = Path.Combine(root, "source-settings.json");
+        Directory.CreateDirectory(root);
+        Directory.SetCurrentDirectory(root);
+        int guards = 0;
+        Action guard = () => guards++;
+        try
+        {
+            Assert.Equal("source-settings-required", Assert.Throws<ProfileFailure>(() => ProfilePaths.ReadSourceSettingsAfterAck(root, guard)).Code);
+            foreach (var bad in new[] {
+                Tuple.Create("{\"schema\":\"eid.source-settings.v1\"}", "source-settings-invalid"),
+                Tuple.Create("{\"schema\":\"eid.source-settings.v1\",\"gameDirectory\":\"/games/Expedition Into Darkness Demo\"}", "source-settings-invalid"),
+                Tuple.Create("{\"schema\":\"eid.source-settings.v1\",\"gameDirectory\":\"D:/Games/Expedition Into Darkness Demo\"}", "source-layout-unsupported") })
+            {
+                File.WriteAllText(settings, bad.Item1);
+                Assert.Equal(bad.Item2, Assert.Throws<ProfileFailure>(() => ProfilePaths.ReadSourceSettingsAfterAck(root, guard)).Code);
+            }
+            File.WriteAllText(settings, "{\"gameDirectory\":\"D:/SteamLibrary/steamapps/common/Expedition Into Darkness Demo\",\"schema\":\"eid.source-settings.v1\"}");
+            guards = 0;
+            SourceSelection chosen = ProfilePaths.ReadSourceSettingsAfterAck(root, guard);
+            Assert.Equal(Path.Combine(root, "D:/SteamLibrary/steamapps/common/Expedition Into Darkness Demo"), chosen.GameDirectory);
+            Assert.Equal(Path.Combine(root, "D:/SteamLibrary/steamapps/appmanifest_5041080.acf"), chosen.Manifest);
+            // The guard runs before and after each lookup of the walks up to /, which pass 1 + depth
+            // entries for the settings file, 5 + depth for the game folder, 4 + depth for the
+            // manifest, 6 + depth for each of three required files and 9 + depth for the fourth;
+            // and seven times around the reads.
+            int depth = 0;
+            for (string folder = root; folder != null; folder = Path.GetDirectoryName(folder)) depth++;
+            Assert.Equal(2 * (7 * depth + 37) + 7, guards);
+        }
+        finally { Directory.SetCurrentDirectory(Path.GetTempPath()); Directory.Delete(root, true); }
     }
 
     [Fact]

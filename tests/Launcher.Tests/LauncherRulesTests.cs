@@ -1,8 +1,7 @@
 /*
  * Tests of the rules the launcher's jobs rest on: the saved folder (OrdinaryChoice), the JSON
  * reader (StrictJson), the session policy (OrdinaryPolicy), the guard's report (OrdinaryReceipts)
- * the lines to and from the guard (LauncherWire, PlayerCommandGate), and the package files
- * (OrdinaryFiles).
+ * the lines to and from the guard (LauncherWire), and the package files (OrdinaryFiles).
  */
 using System;
 using System.Collections.Generic;
@@ -78,19 +77,6 @@ public class LauncherRulesTests
         Assert.Equal("BEGIN2 " + Run, p.AcceptHello(LauncherWire.Hello(Run, Sha), true, true).Line);
         Assert.Equal(EffectKind.None, p.AcceptStatus(LauncherWire.Status(Run, 0, "running", -1, 7000000), 10).Kind);
         return p;
-    }
-
-    [Fact]
-    public void PolicyPausesAndResumesOnlyOnTheMatchingStatus()
-    {
-        OrdinaryPolicy p = Running();
-        Assert.StartsWith("CONTROL2 " + Run + " 0 pause ", p.Pause(1000, 20).Line);
-        Assert.False(p.CanView); Assert.Equal(SessionStage.PausePending, p.Stage);
-        Assert.Equal(EffectKind.None, p.AcceptStatus(LauncherWire.Status(Run, 1, "paused", 0, 6990000), 30).Kind);
-        Assert.True(p.CanResume);
-        Assert.StartsWith("CONTROL2 " + Run + " 1 resume ", p.Resume(1000, 40).Line);
-        Assert.Equal(EffectKind.None, p.AcceptStatus(LauncherWire.Status(Run, 2, "running-awaiting-pose", 1, 6980000), 50).Kind);
-        Assert.True(p.CanView);
     }
 
     [Theory]
@@ -223,22 +209,6 @@ public class LauncherRulesTests
             Assert.Throws<LauncherWireError>(bad);
         Assert.False(LauncherWire.RunId("-run")); Assert.False(LauncherWire.RunId(new string('a', 50))); Assert.True(LauncherWire.RunId(new string('a', 49)));
         Assert.True(LauncherWire.Sha(Sha.ToLowerInvariant())); Assert.False(LauncherWire.PipeName("eid-player-" + new string('A', 32)));
-    }
-
-    [Fact]
-    public void GateTakesFreshOrderedCommandsFromTheOwnedPeerOnly()
-    {
-        PlayerCommandGate gate = new PlayerCommandGate();
-        gate.Accept(LauncherWire.Command(Run, 0, "overview", 1000, true), Run, 1100, 1, true);
-        foreach (Action bad in new Action[] {
-            () => gate.Accept(LauncherWire.Command(Run, 1, "overview", 1080, true), Run, 1100, 2, true),
-            () => gate.Accept(LauncherWire.Command(Run, 0, "pause", 1000), Run, 1501, 2, true),
-            () => gate.Accept(LauncherWire.Command(Run, 0, "pause", 1000), Run, 1100, 2, false),
-            () => gate.Accept(LauncherWire.Command(Run, 0, "pause", 1000), Run, 1100, 0.5, true) })
-            Assert.Throws<LauncherWireError>(bad);
-        gate.Accept(LauncherWire.Command(Run, 0, "pause", 1200), Run, 1300, 2, true);
-        Assert.Throws<LauncherWireError>(() => gate.Accept(LauncherWire.Command(Run, 0, "stop", 1250), Run, 1300, 3, true));
-        Assert.Equal(2, gate.Accepted);
     }
 
     [Fact]

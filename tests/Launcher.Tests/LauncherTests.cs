@@ -1,9 +1,9 @@
 /*
- * Tests of part 1's jobs as a user meets them: the top program's package check and its warning on
- * an unsupported argument, run from a copy of the built package; the launcher window's states
- * through OrdinaryController and OrdinaryForm as AppEntry joins them (no saved folder, a restored
- * one, consent, a broken settings file, a folder picked in the dialog, Chinese); closing the
- * launcher with no session. Windows need a display (xvfb-run).
+ * Tests of part 1's jobs as a user meets them: the top program's package check, its start of the
+ * launcher and its warning on an unsupported argument, run from a copy of the built package; the
+ * launcher window's states through OrdinaryController and OrdinaryForm as AppEntry joins them (no
+ * saved folder, a restored one, consent, a broken settings file, a folder picked in the dialog,
+ * Chinese); closing the launcher with no session. Windows need a display (xvfb-run).
  */
 using System;
 using System.Collections.Generic;
@@ -44,6 +44,23 @@ public class LauncherTests
         Assert.Equal(1, check());
         File.Delete(launcher);
         Assert.Equal(1, check());
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void StartingThePackageOpensTheLauncherWindow()
+    {
+        string folder = Copy("ExpeditionMapAssistant.exe", "ExpeditionMapAssistant.exe.config", "resources/ExpeditionMapAssistant.exe", "resources/ExpeditionMapAssistant.exe.config", "resources/libkernel32.so");
+        using (Process p = Run(Path.Combine(folder, "ExpeditionMapAssistant.exe")))
+        {
+            Assert.True(p.WaitForExit(20000));
+            Assert.Equal(0, p.ExitCode);
+        }
+        X.Close(X.Wait("Expedition Map Assistant", "Choose the game folder"));
+        // The launcher is no child of the test: it has ended once no process runs from the copy.
+        Func<bool> running = () => Directory.GetDirectories("/proc").Any(entry => { try { return File.ReadAllText(entry + "/cmdline").Contains(folder); } catch (Exception) { return false; } });
+        for (int wait = 0; wait < 100 && running(); wait++) System.Threading.Thread.Sleep(100);
+        Assert.False(running());
         Directory.Delete(folder, true);
     }
 

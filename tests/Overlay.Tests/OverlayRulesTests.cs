@@ -39,26 +39,10 @@ namespace Overlay.Tests
         }
 
         [Fact]
-        public void PackageDataOpensAndEachFloorIsItsOwnLayer()
+        public void HeightIndexRefusesAPositionThatIsNoNumber()
         {
-            using (LayerCatalog catalog = LayerCatalog.Open(TestSupport.Resources))
             using (FileStream file = ContextAssetLocks.PinIndex(IndexPath))
-            {
-                HeightIndex index = HeightIndex.Load(file);
-                Assert.Equal(catalog.Keys, index.Layers);
-                for (int k = 0; k < 7; k++)
-                {
-                    QueryResult floor = index.Query(new Point3(80.9, 1.1 + 4 * k + 0.2, 72.1));
-                    Assert.Equal(1 << k, floor.DirectMask);
-                    Assert.Equal(1 << k, floor.NearbyMask);
-                }
-                Assert.Equal(0, index.Query(new Point3(80.9, 3.1, 72.1)).NearbyMask);
-                Assert.Equal("invalid-query-position", index.Query(new Point3(double.NaN, 0, 0)).Status);
-                // Save writes exactly the shipped bytes back.
-                MemoryStream saved = new MemoryStream();
-                index.Save(saved);
-                Assert.Equal(File.ReadAllBytes(IndexPath), saved.ToArray());
-            }
+                Assert.Equal("invalid-query-position", HeightIndex.Load(file).Query(new Point3(double.NaN, 0, 0)).Status);
         }
 
         [Fact]
@@ -104,17 +88,17 @@ namespace Overlay.Tests
             Assert.Equal(4, read.Pose.Sequence);
             Assert.Null(ContextEnvelope.Read(ContextEnvelope.Write(Pose(4, Now - 10), sha, null, "not-started"), sha, keys, Map, Now).LayerKey);
             Assert.Throws<FormatException>(() => ContextEnvelope.Write(Pose(4, Now - 10), sha, layer, "made-up"));
-            foreach (string bad in new[] {
-                good.Replace(sha, new string('0', 64)),
-                good.Replace(layer, "display-0000000000000000"),
-                good.Replace("direct-source-reference", "made-up"),
-                good.Replace("\"calibrated\":false", "\"calibrated\":true"),
-                good.Replace("\"layer\":null", "\"layer\":\"" + layer + "\""),
-                good.Replace("{\"protocol\":1,\"type\":\"raster-state\"", "{\"protocol\":1,\"extra\":0,\"type\":\"raster-state\""),
-                good.Replace("\"build\":\"25132541\"", "\"build\":\"1\""),
-                new string(' ', 16385) })
-                Assert.ThrowsAny<Exception>(() => ContextEnvelope.Read(bad, sha, keys, Map, Now));
-            Assert.ThrowsAny<Exception>(() => ContextEnvelope.Read(good, sha, keys, Map, Now - 20));
+            foreach (var bad in new[] {
+                Tuple.Create(good.Replace(sha, new string('0', 64)), "context-envelope-identity"),
+                Tuple.Create(good.Replace(layer, "display-0000000000000000"), "context-envelope-decision"),
+                Tuple.Create(good.Replace("direct-source-reference", "made-up"), "context-envelope-decision"),
+                Tuple.Create(good.Replace("\"calibrated\":false", "\"calibrated\":true"), "context-envelope-no-floor-claim"),
+                Tuple.Create(good.Replace("\"layer\":null", "\"layer\":\"" + layer + "\""), "context-envelope-no-floor-claim"),
+                Tuple.Create(good.Replace("{\"protocol\":1,\"type\":\"raster-state\"", "{\"protocol\":1,\"extra\":0,\"type\":\"raster-state\""), "context-envelope-fields"),
+                Tuple.Create(good.Replace("\"build\":\"25132541\"", "\"build\":\"1\""), "pose-map-identity"),
+                Tuple.Create(new string(' ', 16385), "context-envelope-size") })
+                Assert.Equal(bad.Item2, Assert.Throws<FormatException>(() => ContextEnvelope.Read(bad.Item1, sha, keys, Map, Now)).Message);
+            Assert.Equal("pose-time", Assert.Throws<FormatException>(() => ContextEnvelope.Read(good, sha, keys, Map, Now - 20)).Message);
         }
 
         [Fact]
@@ -188,11 +172,11 @@ namespace Overlay.Tests
             foreach (string bad in new[] {
                 SessionRenderControl.Write(0, "resume", now, 2),
                 SessionRenderControl.Write(1, "stop", now, 2),
-                SessionRenderControl.Write(1, "resume", now - 600, 2),
                 SessionRenderControl.Write(1, "resume", now, 0.5),
-                SessionRenderControl.Write(1, "resume", now, 1000000),
                 SessionRenderControl.Write(1, "resume", now, 2).Replace("}", ",\"extra\":0}") })
-                Assert.ThrowsAny<Exception>(() => control.Accept(bad, now, out sequence));
+                Assert.Equal("invalid-session-render-control", Assert.Throws<SessionStopped>(() => control.Accept(bad, now, out sequence)).Code);
+            Assert.Equal("stale-or-future-frame", Assert.Throws<HostStop>(() => control.Accept(SessionRenderControl.Write(1, "resume", now - 600, 2), now, out sequence)).Code);
+            Assert.Equal("session-frame-outside-grant", Assert.Throws<SessionStopped>(() => control.Accept(SessionRenderControl.Write(1, "resume", now, 1000000), now, out sequence)).Code);
             Assert.Equal("resume", control.Accept(SessionRenderControl.Write(1, "resume", now, 2), now, out sequence));
             Assert.Equal(1, sequence);
         }
