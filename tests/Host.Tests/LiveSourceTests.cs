@@ -20,7 +20,7 @@ public class LiveSourceTests : IDisposable
     readonly List<Process> games = new List<Process>();
     readonly Gate gate = new Gate(new RealClock(), SessionGrant.CreateForUserStart(true, Stopwatch.Frequency, Stopwatch.GetTimestamp)) { Child = new Window() };
 
-    string Folder(string drive) { return Path.Combine(root, drive, "SteamLibrary/steamapps/common/Expedition Into Darkness Demo"); }
+    string Folder { get { return Path.Combine(root, "D:/SteamLibrary/steamapps/common/Expedition Into Darkness Demo"); } }
     /// <summary>
     /// Lays out the D: game folder, saves it as the chosen folder and reads it back as the host
     /// does, from the test's folder as the working directory.
@@ -33,9 +33,9 @@ public class LiveSourceTests : IDisposable
         SourceSelection selected = ProfilePaths.ReadSourceSettingsAfterAck(root, delegate { });
         return new Options { Mode = "live", Confirmation = true, GameDirectory = selected.GameDirectory, Manifest = selected.Manifest };
     }
-    Process Play(string drive, string program = "Expedition Into Darkness.exe", string arguments = "")
+    Process Play(string arguments = "")
     {
-        Process game = Process.Start(new ProcessStartInfo(Path.Combine(Folder(drive), program), arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Folder(drive) });
+        Process game = Process.Start(new ProcessStartInfo(Path.Combine(Folder, "Expedition Into Darkness.exe"), arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Folder });
         games.Add(game);
         if (arguments == "") game.StandardOutput.ReadLine();
         return game;
@@ -56,7 +56,7 @@ public class LiveSourceTests : IDisposable
     public void ReadsThePlayerTheTesterMoves()
     {
         Options options = Lay();
-        Process game = Play("D:");
+        Process game = Play();
         using (LiveSource source = new LiveSource(options))
         {
             source.Attach(gate);
@@ -82,8 +82,8 @@ public class LiveSourceTests : IDisposable
     public void AGameItMayNotReadGivesAccessUnavailable()
     {
         Options options = Lay();
-        File.Copy("/bin/sleep", Path.Combine(Folder("D:"), "Expedition Into Darkness.exe"), true);
-        Process sleeper = Play("D:", arguments: "30");
+        File.Copy("/bin/sleep", Path.Combine(Folder, "Expedition Into Darkness.exe"), true);
+        Process sleeper = Play("30");
         // Until its exec is done, the process is still a copy of the test.
         while (!File.ReadAllText("/proc/" + sleeper.Id + "/cmdline").Contains("Expedition Into Darkness.exe")) Thread.Sleep(10);
         Assert.Equal("access-unavailable", Code(options));

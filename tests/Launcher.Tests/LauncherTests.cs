@@ -58,9 +58,8 @@ public class LauncherTests
         }
         X.Close(X.Wait("Expedition Map Assistant", "Choose the game folder"));
         // The launcher is no child of the test: it has ended once no process runs from the copy.
-        Func<bool> running = () => Directory.GetDirectories("/proc").Any(entry => { try { return File.ReadAllText(entry + "/cmdline").Contains(folder); } catch (Exception) { return false; } });
-        for (int wait = 0; wait < 100 && running(); wait++) System.Threading.Thread.Sleep(100);
-        Assert.False(running());
+        for (int wait = 0; wait < 100 && TestSupport.Pids(folder).Length != 0; wait++) System.Threading.Thread.Sleep(100);
+        Assert.Empty(TestSupport.Pids(folder));
         Directory.Delete(folder, true);
     }
 

@@ -243,17 +243,7 @@ public sealed class Package : IDisposable
     /// <summary>
     /// The processes running a program of this copy whose command line holds all the words.
     /// </summary>
-    internal int[] Pids(params string[] words)
-    {
-        List<int> found = new List<int>();
-        foreach (string entry in Directory.GetDirectories("/proc"))
-        {
-            int pid;
-            if (!int.TryParse(Path.GetFileName(entry), out pid)) continue;
-            try { string line = File.ReadAllText(Path.Combine(entry, "cmdline")); if (line.Contains(Folder) && words.All(line.Contains)) found.Add(pid); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
-        return found.ToArray();
-    }
+    internal int[] Pids(params string[] words) { return TestSupport.Pids(Folder, words); }
     /// <summary>
     /// Waits at most 5 s for every process of the run to end.
     /// </summary>
