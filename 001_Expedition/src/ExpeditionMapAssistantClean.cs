@@ -59,4 +59,4 @@ static class CleanEntry
     }
   }
 }
-static class CleanPins { internal const string EntrySha = "9123873E0189F1A9DED33D53CE8FA230043A3F6420022841D94440B8F8F33FB9"; }
+static class CleanPins { internal const string EntrySha = "6001C26DE79FFC0188EF8C09335E821D7FD5EDF13DF21D368D123018981CA2AF"; }

@@ -3,7 +3,7 @@ namespace ExpeditionResourceGuard {
   /// These hashes are compared as uppercase hex without separators.
   /// </summary>
   internal static class FrozenPins {
-    internal const string HostSha256 = "3B828A861024D5E92C4C498CB5B635A92829174F54B4FB73C316265322A7A271";
-    internal const string ChildSha256 = "33563739FBEA6245F091236EC340BBC219BD20CD19E6EB795543349D0948F4EB";
+    internal const string HostSha256 = "F9631EC8B59DF48101A4F1EE0A9F2F86A9BB32AFB7B45AB452DA6504EB1C226B";
+    internal const string ChildSha256 = "54B237764165313DF5520D45E62598BF28AB10A9868C481713C9A8F4BFA7072A";
   }
 }

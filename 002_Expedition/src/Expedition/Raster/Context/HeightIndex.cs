@@ -30,7 +30,7 @@ namespace Expedition.Raster.Context
         /// A cell index is floor(coordinate / 2), so X -0.5 maps to -1 and X 3.9 maps to 1. Radius
         /// is the horizontal tolerance and HeightWindow the vertical one.
         /// </summary>
-        internal const double CellSize = 2.0, Radius = 0.33f, HeightWindow = 0.35;
+        internal const double CellSize = 2.0, Radius = 0.33, HeightWindow = 0.35;
         internal string[] Layers;
         internal Point3[] Vertices;
         internal Facet[] Facets;

@@ -184,7 +184,7 @@ namespace Expedition.Raster.SessionProfile
                 // The child executable is pinned against its expected hash before launch and stays
                 // open until the finally block.
                 rasterFile = GuardSupport.Pin(rasterPath,
-                    "33563739FBEA6245F091236EC340BBC219BD20CD19E6EB795543349D0948F4EB");
+                    "54B237764165313DF5520D45E62598BF28AB10A9868C481713C9A8F4BFA7072A");
                 string frameName = "eid-raster-" + Guid.NewGuid().ToString("N");
                 // A single-instance byte pipe with a random name; the connection wait starts
                 // before the launch so the child can connect as soon as it runs.
@@ -517,7 +517,7 @@ namespace Expedition.Raster.SessionProfile
                             manifestSha256 = "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A",
                             runtimeSha256 = "758AC99771D4977054C0CB6D14209F0FEC8B103ADDD9C6DC8576DA4F18F969D0",
                             catalogueSha256 = "6EC483B6EA9F032A065473AAFE5A6BEE67F67B04BFBACB0B28DA024C95514E9A",
-                            childSha256 = "33563739FBEA6245F091236EC340BBC219BD20CD19E6EB795543349D0948F4EB",
+                            childSha256 = "54B237764165313DF5520D45E62598BF28AB10A9868C481713C9A8F4BFA7072A",
                             grantAckMs = grantGrantedAt, factoryMs = sourceAt,
                             factories = executor == null ? 0 : executor.Factories,
                             constructors = constructors,
