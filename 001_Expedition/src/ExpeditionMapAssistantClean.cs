@@ -59,4 +59,4 @@ static class CleanEntry
     }
   }
 }
-static class CleanPins { internal const string EntrySha = "6001C26DE79FFC0188EF8C09335E821D7FD5EDF13DF21D368D123018981CA2AF"; }
+static class CleanPins { internal const string EntrySha = "9D41E83B76D8AAF53256908B5ABF3C19D263BB9C5E3322C6B3AC087640E18198"; }
