@@ -59,4 +59,4 @@ static class CleanEntry
     }
   }
 }
-static class CleanPins { internal const string EntrySha = "9D41E83B76D8AAF53256908B5ABF3C19D263BB9C5E3322C6B3AC087640E18198"; }
+static class CleanPins { internal const string EntrySha = "4B500EB7C5FC9A96B2B0AC51532C05B45AABBBA5296DC6E38A53A5A5E20A7028"; }

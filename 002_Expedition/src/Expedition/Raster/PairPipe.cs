@@ -24,11 +24,8 @@ namespace Expedition.Raster
             if (bytes.Length > 16 * 1024) throw new GuardFailure("frame-size", 0);
             var write = pipe.BeginWrite(bytes, 0, bytes.Length, null, null);
             // The wait handle is left undisposed: under Mono, disposing it makes a later write's wait fail now and then.
-            WaitHandle handle = write.AsyncWaitHandle;
-            {
-                if (!handle.WaitOne(timeout)) throw new GuardFailure("frame-pipe-timeout", 0);
-                pipe.EndWrite(write);
-            }
+            if (!write.AsyncWaitHandle.WaitOne(timeout)) throw new GuardFailure("frame-pipe-timeout", 0);
+            pipe.EndWrite(write);
         }
         internal static string Folder(string runId)
         {

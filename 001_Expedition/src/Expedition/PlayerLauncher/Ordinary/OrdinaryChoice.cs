@@ -43,7 +43,7 @@ namespace Expedition.PlayerLauncher.Ordinary {
         /// zoomIndex and confirmedLanguage change only after the helper applies a request.
         /// pendingZoom and pendingLanguage hold the request in flight.
         /// </summary>
-        private readonly OrdinaryProfile profile; private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew(); private readonly OrdinaryPolicy policy; private OrdinaryOwnedGuard operation; private string sourceLabel, pendingLanguage; private int zoomIndex = -1, pendingZoom = -1; private string selectedLanguage = "en", confirmedLanguage = "en"; private OrdinaryResult lastResult; private bool lastOriginalExitConfirmed; private int remainingSnapshot = 7200000; private long remainingAt;
+        private readonly OrdinaryProfile profile; private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew(); private readonly OrdinaryPolicy policy; private OrdinaryOwnedGuard operation; private string sourceLabel, pendingLanguage; private int zoomIndex = -1, pendingZoom = -1; private string selectedLanguage = "en", confirmedLanguage = "en"; private OrdinaryResult lastResult; private bool lastOriginalExitConfirmed; private int remainingSnapshot = Expedition.PlayerWire.LauncherWire.OrdinaryLimitMs; private long remainingAt;
         public OrdinaryPolicy Policy { get { return policy; } } public string SourceLabel { get { return sourceLabel; } } public int ConfirmedZoomIndex { get { return zoomIndex; } } internal OrdinaryResult LastResult { get { return lastResult; } } internal bool LastOriginalExitConfirmed { get { return lastOriginalExitConfirmed; } }
         internal string SelectedLanguage { get { return selectedLanguage; } }
         /// <summary>
@@ -52,7 +52,7 @@ namespace Expedition.PlayerLauncher.Ordinary {
         /// 1500 ms ago shows 58500 unless the absolute limit is lower. With no operation, the full
         /// two hours are shown.
         /// </summary>
-        public int DisplayRemainingMs { get { if (operation == null) { return 7200000; } long elapsed=clock.ElapsedMilliseconds-remainingAt, remaining=(long)remainingSnapshot-elapsed; return (int)Math.Max(0,Math.Min((long)operation.AbsoluteRemainingMs,remaining)); } }
+        public int DisplayRemainingMs { get { if (operation == null) { return Expedition.PlayerWire.LauncherWire.OrdinaryLimitMs; } long elapsed=clock.ElapsedMilliseconds-remainingAt, remaining=remainingSnapshot-elapsed; return (int)Math.Max(0,Math.Min(operation.AbsoluteRemainingMs,remaining)); } }
         private static double UnixMs() { return Expedition.Raster.SessionProfile.SessionClock.UnixNow(); }
         /// <summary>
         /// A real, non-synthetic profile restores any saved choice. A failure is recorded as a
@@ -65,7 +65,7 @@ namespace Expedition.PlayerLauncher.Ordinary {
             // Consent and the chosen flag are cleared before the new choice is written. A failed
             // write therefore leaves no source, and consent must be given again.
             try { if (dialog.ShowDialog() != DialogResult.OK) { return; } policy.SetConsent(false); policy.SetSourceChosen(false); try { sourceLabel = OrdinaryFiles.WriteUserChoice(dialog.SelectedPath); policy.SetSourceChosen(true); } catch (OrdinaryFailure failure) { policy.RecordFinalError(failure.Code); sourceLabel = null; } catch { policy.RecordFinalError("source-settings-invalid"); sourceLabel = null; } }
-            finally { if (dialog != null) { ((IDisposable)dialog).Dispose(); } }
+            finally { dialog.Dispose(); }
         }
         /// <summary>
         /// Consent can only be turned on while a source is chosen.
@@ -78,7 +78,7 @@ namespace Expedition.PlayerLauncher.Ordinary {
         public void Start() { if (operation != null || !policy.CanStart) { return; } string runId = "ordinary-" + Guid.NewGuid().ToString("N"); if (!policy.Start(runId, profile.PackageSha)) { return; }
             // Per-run display state is reset before Begin. The zoom starts at index 4 of the six
             // levels, which is 8.0.
-            try { operation = new OrdinaryOwnedGuard(profile, runId, sourceLabel); remainingAt=clock.ElapsedMilliseconds; remainingSnapshot=7200000; lastResult=null; lastOriginalExitConfirmed=false; zoomIndex=4; pendingZoom=-1; confirmedLanguage="en"; pendingLanguage=null; operation.Begin(); }
+            try { operation = new OrdinaryOwnedGuard(profile, runId, sourceLabel); remainingAt=clock.ElapsedMilliseconds; remainingSnapshot=Expedition.PlayerWire.LauncherWire.OrdinaryLimitMs; lastResult=null; lastOriginalExitConfirmed=false; zoomIndex=4; pendingZoom=-1; confirmedLanguage="en"; pendingLanguage=null; operation.Begin(); }
             catch { policy.RecordFinalError("package-unavailable"); if (operation == null) { policy.ConfirmOwnerFinished(true, false, false, FinalKind.Failed); } else { Effect(policy.Fault("package-unavailable")); } }
         }
         /// <summary>

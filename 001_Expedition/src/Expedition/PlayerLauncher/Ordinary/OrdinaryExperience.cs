@@ -54,9 +54,9 @@ namespace Expedition.PlayerLauncher.Ordinary
                 // Before any child exists, the full amount is reported.
                 if (!createdGuard)
                 {
-                    return 7200000;
+                    return LauncherWire.OrdinaryLimitMs;
                 }
-                return (int)Math.Max(0L, 7200000L - life.ElapsedMilliseconds);
+                return (int)Math.Max(0L, LauncherWire.OrdinaryLimitMs - life.ElapsedMilliseconds);
             }
         }
 
@@ -188,7 +188,7 @@ namespace Expedition.PlayerLauncher.Ordinary
                 return true;
             }
             // WAIT_TIMEOUT
-            if (wait != 258u)
+            if (wait != OrdinaryNative.Timeout)
             {
                 throw new OrdinaryFailure("control-unavailable");
             }
@@ -218,7 +218,7 @@ namespace Expedition.PlayerLauncher.Ordinary
         /// </summary>
         internal void Queue(string line)
         {
-            if (line == null || line.Length > 255)
+            if (line == null || line.Length > LauncherWire.MaximumCommandBytes)
             {
                 throw new OrdinaryFailure("control-unavailable");
             }
@@ -385,7 +385,7 @@ namespace Expedition.PlayerLauncher.Ordinary
                 IntPtr.Zero,
                 IntPtr.Zero,
                 false,
-                0x00000004u | 0x08000000u,
+                OrdinaryNative.Suspended | OrdinaryNative.NoWindow,
                 IntPtr.Zero,
                 root,
                 ref startInfo,
@@ -447,8 +447,8 @@ namespace Expedition.PlayerLauncher.Ordinary
         /// </summary>
         private string PollLine()
         {
-            int lineattempts = 1024;
-            while (lineattempts > 0)
+            int byteBudget = 1024;
+            while (byteBudget > 0)
             {
                 CheckLife();
                 if (bufferAt == bufferEnd)
@@ -488,7 +488,7 @@ namespace Expedition.PlayerLauncher.Ordinary
                     bufferAt = 0;
                     // The requested count never exceeds what the peek reported, so the read is
                     // served from data already waiting.
-                    bufferEnd = pipe.Read(buffer, 0, Math.Min(buffer.Length, Math.Min(lineattempts, (int)available)));
+                    bufferEnd = pipe.Read(buffer, 0, Math.Min(buffer.Length, Math.Min(byteBudget, (int)available)));
                     // Zero bytes read means the stream has ended.
                     if (bufferEnd == 0)
                     {
@@ -498,7 +498,7 @@ namespace Expedition.PlayerLauncher.Ordinary
                 }
                 // Every byte other than the newline must be printable ASCII, so a carriage return
                 // also fails. A line that reaches 512 characters without a newline fails as well.
-                while (bufferAt < bufferEnd && lineattempts-- > 0)
+                while (bufferAt < bufferEnd && byteBudget-- > 0)
                 {
                     byte next = buffer[bufferAt++];
                     if (next == 10)
@@ -530,16 +530,13 @@ namespace Expedition.PlayerLauncher.Ordinary
                 throw new OrdinaryFailure("control-unavailable");
             }
             IAsyncResult pending = pipe.BeginWrite(bytes, 0, bytes.Length, null, null);
-            // The wait handle is left undisposed: under Mono, disposing it makes a later write's wait fail now and then.
-            System.Threading.WaitHandle complete = pending.AsyncWaitHandle;
+            // Bounded sends avoid a blocked pipe write. The wait handle is left undisposed: under
+            // Mono, disposing it makes a later write's wait fail now and then.
+            if (!pending.AsyncWaitHandle.WaitOne(100))
             {
-                // Bounded sends avoid a blocked pipe write.
-                if (!complete.WaitOne(100))
-                {
-                    throw new OrdinaryFailure("control-unavailable");
-                }
-                pipe.EndWrite(pending);
+                throw new OrdinaryFailure("control-unavailable");
             }
+            pipe.EndWrite(pending);
             CheckLife();
         }
 
@@ -859,7 +856,7 @@ namespace Expedition.PlayerLauncher.Ordinary
         {
             ProfileAvailable = profileAvailable;
             Stage = SessionStage.Idle;
-            RemainingMs = 7200000;
+            RemainingMs = LauncherWire.OrdinaryLimitMs;
             ConfirmedRouteAction = "route-auto";
         }
 
@@ -913,7 +910,7 @@ namespace Expedition.PlayerLauncher.Ordinary
             Final = FinalKind.None;
             HelloAccepted = BeginIssued = EmergencyRequested = false;
             ErrorCode = null;
-            RemainingMs = 7200000;
+            RemainingMs = LauncherWire.OrdinaryLimitMs;
             ConfirmedRouteAction = "route-auto";
             sessionSequence = viewSequence = eventSequence = -1L;
             lastMonotonic = lastViewAt = cleanupStarted = -1.0;

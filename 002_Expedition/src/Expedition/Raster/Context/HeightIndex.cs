@@ -76,9 +76,8 @@ namespace Expedition.Raster.Context
                 };
             }
             int total = 0;
+            for (int i = 0; i < Cells.Length; i++)
             {
-                for (int i = 0; i < Cells.Length; i++)
-                {
                 Cell cell = Cells[i];
                 // Cells must tile References without gaps: each Offset equals the sum of the
                 // earlier Counts, so counts 3 and 5 force offsets 0, 3 and 8.
@@ -88,9 +87,8 @@ namespace Expedition.Raster.Context
                 // gives the order Query's binary search relies on.
                 if (i > 0) Numbers.Need(Cells[i - 1].X < cell.X || (Cells[i - 1].X == cell.X && Cells[i - 1].Z < cell.Z), "cell-order");
                 total += cell.Count;
-                }
-                Numbers.Need(total == References.Length, "cell-ref-total");
             }
+            Numbers.Need(total == References.Length, "cell-ref-total");
             foreach (int r in References) Numbers.Need(r >= 0 && r < Facets.Length, "cell-facet-index");
         }
 

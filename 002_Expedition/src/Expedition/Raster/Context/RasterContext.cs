@@ -63,7 +63,7 @@ sealed class DisplayContext {
 sealed class ContextAssetLocks:IDisposable {
  readonly List<FileStream> held=new List<FileStream>();
  internal static FileStream PinIndex(string path) { return PinIndex(path,delegate{}); }
- internal static FileStream PinIndex(string path,Action check) { // lint-disable-lifecycle
+ internal static FileStream PinIndex(string path,Action check) {
   // check runs between steps so the caller can abort by throwing.
   check(); GuardSupport.NoReparseAncestors(path); check();
   // FileShare.Read lets others read the file but not write it while this stream is open.
@@ -78,7 +78,7 @@ sealed class ContextAssetLocks:IDisposable {
   } catch { result.Dispose();throw; } }
  internal static ContextAssetLocks Open(string folder) { return Open(folder,delegate{}); }
  /// <summary>Pin every fixed context asset. One failure cancels all pins and reads; no mutable path is retained.</summary>
- internal static ContextAssetLocks Open(string folder,Action check) { // lint-disable-lifecycle
+ internal static ContextAssetLocks Open(string folder,Action check) {
   ContextAssetLocks result=new ContextAssetLocks();
   try {
    if(ContextFixedAssets.All.Length!=1878) throw new GuardFailure("fixed-context-assets-count",0);

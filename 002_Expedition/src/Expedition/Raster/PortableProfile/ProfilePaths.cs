@@ -41,13 +41,13 @@ namespace Expedition.Raster.PortableProfile
             string game;
             try { game = Path.GetFullPath(value).TrimEnd('\\'); }
             catch { throw new ProfileFailure("source-settings-invalid"); }
-            // grandparent holds the game folder's parent, and steamapps holds the folder above
+            // common holds the game folder's parent, and steamapps holds the folder above
             // that. Near a drive root GetDirectoryName returns null, and GetFileName(null) returns
             // null. The name checks then fail with source-layout-unsupported instead of throwing.
-            var grandparent = Path.GetDirectoryName(game);
-            var steamapps = grandparent == null ? null : Path.GetDirectoryName(grandparent);
+            var common = Path.GetDirectoryName(game);
+            var steamapps = common == null ? null : Path.GetDirectoryName(common);
             if (!string.Equals(Path.GetFileName(game), "Expedition Into Darkness Demo", StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(Path.GetFileName(grandparent), "common", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(Path.GetFileName(common), "common", StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(Path.GetFileName(steamapps), "steamapps", StringComparison.OrdinalIgnoreCase))
                 throw new ProfileFailure("source-layout-unsupported");
             return new SourceSelection(game, Path.Combine(steamapps, "appmanifest_5041080.acf"));

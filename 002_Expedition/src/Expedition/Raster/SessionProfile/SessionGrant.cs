@@ -108,7 +108,7 @@ namespace Expedition.Raster.SessionProfile {
 		/// Elapsed must be finite, within the two-hour span, and no later than the grant's own
 		/// elapsed time.
 		/// </summary>
-		internal void AcceptElapsed(double elapsedMs) { double now=grant.ElapsedMilliseconds(); if(Double.IsNaN(elapsedMs)||Double.IsInfinity(elapsedMs)||elapsedMs<0d||elapsedMs>=7200000.0||elapsedMs>now) throw new SessionStopped("session-frame-outside-grant"); }
+		internal void AcceptElapsed(double elapsedMs) { double now=grant.ElapsedMilliseconds(); if(Double.IsNaN(elapsedMs)||Double.IsInfinity(elapsedMs)||elapsedMs<0d||elapsedMs>=SessionGrant.LimitMilliseconds||elapsedMs>now) throw new SessionStopped("session-frame-outside-grant"); }
 		internal void CheckOwnWindowLifetime() { grant.CheckCurrent(); }
 	}
 	internal sealed class SessionControlPacket {
@@ -117,7 +117,7 @@ namespace Expedition.Raster.SessionProfile {
 		internal static SessionControlPacket Parse(String wire,String expectedRunId) {
 			// A run id is a lowercase letter or digit followed by at most 48 lowercase letters,
 			// digits or hyphens.
-			if(String.IsNullOrEmpty(expectedRunId) || !System.Text.RegularExpressions.Regex.IsMatch(expectedRunId,"\\A[a-z0-9][a-z0-9-]{0,48}\\z") || wire==null || wire.Length<1 || wire.Length>255) throw new SessionStopped("invalid-session-control");
+			if(String.IsNullOrEmpty(expectedRunId) || !System.Text.RegularExpressions.Regex.IsMatch(expectedRunId,"\\A[a-z0-9][a-z0-9-]{0,48}\\z") || wire==null || wire.Length<1 || wire.Length>SessionGrant.MaximumWireLength) throw new SessionStopped("invalid-session-control");
 			foreach(char c in wire) if(c<' '||c>'~') throw new SessionStopped("invalid-session-control");
 			String[] f=wire.Split(' ');
 			long seq; double captured;

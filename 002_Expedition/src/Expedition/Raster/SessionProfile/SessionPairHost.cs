@@ -115,7 +115,7 @@ namespace Expedition.Raster.SessionProfile
             int sends = 0, windowControls = 0, viewCommands = 0, viewApplied = 0, viewUnavailable = 0, constructors = 0;
             bool endSent = false, deliberateKill = false, grantReady = false;
             bool childExited = false;
-            uint childCode = 259;
+            uint childCode = NativeJob.StillActive;
             string sandboxDesktopName = null;
             bool sandboxDesktopVerified = false;
             bool completed = false;
@@ -163,9 +163,9 @@ namespace Expedition.Raster.SessionProfile
                 try { index = Expedition.Raster.Context.HeightIndex.Load(indexFile); } finally { if (indexFile != null) indexFile.Dispose(); }
                 // The first seven index layers must match the catalogue keys in the same order,
                 // which matches displayGroupCount 7 in the report.
-                for (int index_copy = 0; index_copy < 7; index_copy += 1)
+                for (int layer = 0; layer < 7; layer += 1)
                 {
-                    if (index.Layers[index_copy] != assets.Keys[index_copy])
+                    if (index.Layers[layer] != assets.Keys[layer])
                         throw new GuardFailure("index-catalogue-order");
                 }
                 context = new ContextProducer(index, assets.Identity(),
@@ -375,7 +375,7 @@ namespace Expedition.Raster.SessionProfile
                         double hostUnix = gate.Clock.UnixMs;
                         // Monotonic seconds from ticks; for example, 30,000,000 ticks at
                         // 10,000,000 Hz gives 3.0.
-                        double hostMonotonic = (double)Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
+                        double hostMonotonic = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
                         playerTrace.Before(queued, hostUnix, hostMonotonic);
                         PlayerCommand command;
                         try
@@ -534,7 +534,7 @@ namespace Expedition.Raster.SessionProfile
                             childForcedStop = deliberateKill, stopReason = result,
                             playerErrorCode = error, exitCode = code,
                             elapsedMs = life.Elapsed.TotalMilliseconds,
-                            ordinaryFixedLimitMs = 7200000, gameAccess = live,
+                            ordinaryFixedLimitMs = SessionGrant.LimitMilliseconds, gameAccess = live,
                             automaticLayerSelection = true, displayGroupCount = 7,
                             inputHooksRegistered = false
                         });

@@ -22,10 +22,10 @@ namespace Expedition.Raster.Context {
         check();
         // The size is compared first so a wrong-length file fails without being hashed.
         if(value.Length!=2173191) throw new ExpeditionResourceGuard.GuardFailure("fixed-height-index-size",0);
-        using(var check2=SHA256.Create()){
+        using(var hash=SHA256.Create()){
           // BitConverter yields "AB-CD-..." in upper case; removing the dashes gives the same
           // upper-case hex as the pinned value.
-          string digest=BitConverter.ToString(check2.ComputeHash(value)).Replace("-","");
+          string digest=BitConverter.ToString(hash.ComputeHash(value)).Replace("-","");
           if(digest!="1E471BD38D861AFD12144ED68F9E627A27686BA112230A4AB2AD77A49025398D") throw new ExpeditionResourceGuard.GuardFailure("fixed-height-index-sha",0);
         }
         check();
@@ -57,7 +57,7 @@ namespace Expedition.Raster.Context {
       }
     }
     public void Dispose() {
-      foreach(var check in held) check.Dispose();
+      foreach(var stream in held) stream.Dispose();
       held.Clear();
     }
   }

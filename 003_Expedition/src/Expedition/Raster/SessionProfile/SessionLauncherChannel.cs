@@ -66,7 +66,7 @@ namespace Expedition.Raster.SessionProfile {
     /// Milliseconds left until the grant deadline, clamped to 0..7,200,000 (two hours); for
     /// example, 3 seconds of ticks left gives 3000.
     /// </summary>
-    private int Remaining() { long now = Stopwatch.GetTimestamp(); return (int)System.Math.Max(0, System.Math.Min(7200000d, (grant.DeadlineTicks - now) * 1000d / grant.Frequency)); }
+    private int Remaining() { long now = Stopwatch.GetTimestamp(); return (int)System.Math.Max(0, System.Math.Min(LauncherWire.OrdinaryLimitMs, (grant.DeadlineTicks - now) * 1000d / grant.Frequency)); }
     /// <summary>
     /// events increases with each status, giving the launcher an ordered event number.
     /// </summary>
