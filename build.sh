@@ -25,39 +25,39 @@ refresh() {
 }
 build() { dotnet build "$1" -c Release -nologo -v q -clp:ErrorsOnly -p:UseSharedCompilation=false; }
 
-PINS=002_Expedition/src/Expedition/Raster/Context/ContextEnvelope.cs
-PRODUCTION=001_Expedition/src/Expedition/PlayerLauncher/Ordinary/OrdinaryExperience.cs
+PINS=Host/src/Expedition/Raster/Context/ContextEnvelope.cs
+PRODUCTION=Launcher/src/Expedition/PlayerLauncher/Ordinary/OrdinaryExperience.cs
 
 gcc -shared -fPIC -O2 -Wall -o "$RES/libkernel32.so" stubs/kernel32/*.c -lpthread
 # The game stand-in, laid out in a game folder by stubs/game/layout.sh.
 mkdir -p out/game && gcc -O2 -Wall -o out/game/game stubs/game/game.c -lm
 
 # TileRuntime.dll, then the map data: each layer's image and manifest, the catalogue, the index.
-build 002_Expedition/TileRuntime/TileRuntime.csproj
+build Host/TileRuntime/TileRuntime.csproj
 refresh "$RES/TileRuntime.dll" $PINS 'RuntimeSha = "\K[0-9A-F]{64}'
 for i in 0 1 2 3 4 5 6; do
-  layer=002_Expedition/data/maps/display-0$i
+  layer=Host/data/maps/display-0$i
   refresh $layer/map.png $PINS "display-0$i/manifest.json\",\"[0-9A-F]{64}\",\"\K[0-9A-F]{64}"
   refresh $layer/manifest.json $PINS "display-0$i/manifest.json\",\"\K[0-9A-F]{64}"
 done
-refresh 002_Expedition/data/catalogue.json $PINS 'CatalogueSha = "\K[0-9A-F]{64}'
-refresh 002_Expedition/data/height-index.bin 002_Expedition/src/Expedition/Raster/Context/RasterContext.cs '\)!="\K[0-9A-F]{64}'
-cp -r 002_Expedition/data/. "$RES/" && rm "$RES/height-index.py"
+refresh Host/data/catalogue.json $PINS 'CatalogueSha = "\K[0-9A-F]{64}'
+refresh Host/data/height-index.bin Host/src/Expedition/Raster/Context/RasterContext.cs '\)!="\K[0-9A-F]{64}'
+cp -r Host/data/. "$RES/" && rm "$RES/height-index.py"
 
 # The map window, the host and the guard, each pinned by the parts above it.
-build 002_Expedition/RasterOverlay/RasterOverlay.csproj
-refresh "$RES/RasterOverlay.exe" 003_Expedition/src/ExpeditionResourceGuard/FrozenPins.cs 'ChildSha256 = "\K[0-9A-F]{64}'
-build 002_Expedition/RasterHost/RasterHost.csproj
-refresh "$RES/RasterHost.exe" 003_Expedition/src/ExpeditionResourceGuard/FrozenPins.cs 'HostSha256 = "\K[0-9A-F]{64}'
-build 003_Expedition/RasterGuard/RasterGuard.csproj
+build Host/RasterOverlay/RasterOverlay.csproj
+refresh "$RES/RasterOverlay.exe" Guard/src/ExpeditionResourceGuard/FrozenPins.cs 'ChildSha256 = "\K[0-9A-F]{64}'
+build Host/RasterHost/RasterHost.csproj
+refresh "$RES/RasterHost.exe" Guard/src/ExpeditionResourceGuard/FrozenPins.cs 'HostSha256 = "\K[0-9A-F]{64}'
+build Guard/RasterGuard/RasterGuard.csproj
 refresh "$RES/RasterGuard.exe" $PRODUCTION 'OrdinaryProfile\(\s*"\K[0-9A-F]{64}'
 
 # The package manifest lists the parts' hashes; the launcher pins it, the top program the launcher.
-cp 001_Expedition/package-manifest.json "$RES/"
+cp Launcher/package-manifest.json "$RES/"
 refresh "$RES/package-manifest.json" $PRODUCTION 'OrdinaryProfile\(\s*"[0-9A-F]{64}",\s*"\K[0-9A-F]{64}'
-build 001_Expedition/Launcher/Launcher.csproj
-refresh "$RES/ExpeditionMapAssistant.exe" 001_Expedition/src/ExpeditionMapAssistantClean.cs 'EntrySha = "\K[0-9A-F]{64}'
-build 001_Expedition/Entry/ExpeditionMapAssistant.csproj
+build Launcher/Launcher/Launcher.csproj
+refresh "$RES/ExpeditionMapAssistant.exe" Launcher/src/ExpeditionMapAssistantClean.cs 'EntrySha = "\K[0-9A-F]{64}'
+build Launcher/Entry/ExpeditionMapAssistant.csproj
 
 # Runs each test project and closes with one "N passed, N failed" line for all of them.
 if [ "${1:-}" = test ]; then
