@@ -211,19 +211,19 @@ namespace ExpeditionResourceGuard {
             if (budgetMs < 1 || budgetMs > 150) throw new GuardFailure("diagnostic-budget-invalid");
             int size = 8 + 4 * IntPtr.Size;
             IntPtr memory = Marshal.AllocHGlobal(size);
-            uint returned, count, identity;
+            uint returned, count, idCount;
             var names = new List<object>();
             Stopwatch timer = Stopwatch.StartNew();
             try {
                 for (int index = 0; index < size; index++) Marshal.WriteByte(memory, index, 0);
                 Require(QueryInformationJobObject(job, 3, memory, (uint)size, out returned), "fresh-own-member-list");
                 count = (uint)Marshal.ReadInt32(memory, 0);
-                identity = (uint)Marshal.ReadInt32(memory, 4);
+                idCount = (uint)Marshal.ReadInt32(memory, 4);
                 // The list must be complete (listed equals total) and the returned size must cover
                 // the header plus every id without exceeding the buffer; for example, with 2 ids
                 // on 64-bit, returned must be between 24 and 40.
-                if (count > 4 || identity != count || returned < 8 + identity * IntPtr.Size || returned > size) throw new GuardFailure("fresh-own-member-list-size");
-                for (int index = 0; index < (int)identity; index++) {
+                if (count > 4 || idCount != count || returned < 8 + idCount * IntPtr.Size || returned > size) throw new GuardFailure("fresh-own-member-list-size");
+                for (int index = 0; index < (int)idCount; index++) {
                     if (timer.ElapsedMilliseconds >= budgetMs) { names.Add(new { status="diagnostic-budget-ended" }); break; }
                     long value = Marshal.ReadIntPtr(memory, 8 + index * IntPtr.Size).ToInt64();
                     // Ids are stored as pointer-sized values; anything that is zero, negative or
@@ -267,7 +267,7 @@ namespace ExpeditionResourceGuard {
                     } finally { CloseHandle(process); }
                     names.Add(entry);
                 }
-                return new { totalInList=identity, boundedQueryMilliseconds=timer.Elapsed.TotalMilliseconds, processes=names };
+                return new { totalInList=idCount, boundedQueryMilliseconds=timer.Elapsed.TotalMilliseconds, processes=names };
             } finally { Marshal.FreeHGlobal(memory); }
         }
         internal static uint[] Members(IntPtr job) {
@@ -404,12 +404,10 @@ namespace ExpeditionResourceGuard {
             if (bytes.Length > 256) throw new GuardFailure("message-too-large");
             IAsyncResult result = pipe.BeginWrite(bytes, 0, bytes.Length, null, null);
             // The wait handle is left undisposed: under Mono, disposing it makes a later write's wait fail now and then.
-            WaitHandle handle = result.AsyncWaitHandle; {
-                // On timeout the write is left pending and an exception is thrown; EndWrite is
-                // called only after the wait succeeds.
-                if (!handle.WaitOne(timeoutMs)) throw new GuardFailure("pipe-write-timeout");
-                pipe.EndWrite(result);
-            }
+            // On timeout the write is left pending and an exception is thrown; EndWrite is called
+            // only after the wait succeeds.
+            if (!result.AsyncWaitHandle.WaitOne(timeoutMs)) throw new GuardFailure("pipe-write-timeout");
+            pipe.EndWrite(result);
         }
         /// <summary>
         /// Reads exactly three ASCII bytes within timeoutMs, which is an overall budget covering
